@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 using System.Management;
 using Microsoft.Win32;
 using System.ServiceProcess;
-using System.Management.Automation;
 using System.Collections.Concurrent;
 using Newtonsoft.Json.Linq;
 using System.Security.AccessControl;

@@ -59,10 +59,10 @@ namespace ServiceBootstrap
             }
             catch (Exception ex)
             {
-                FileLogger.Send("There was an issue reading service configuration:", false);
-                FileLogger.Send(Resource.ServiceConfiguration, false);
-                FileLogger.Send(ex.Message ?? "", false);
-                FileLogger.Send(ex.StackTrace ?? "", false);
+                FileLogger.LogMessage("There was an issue reading service configuration:", false);
+                FileLogger.LogMessage(Resource.ServiceConfiguration, false);
+                FileLogger.LogMessage(ex.Message ?? "", false);
+                FileLogger.LogMessage(ex.StackTrace ?? "", false);
 
                 return;
             }
@@ -330,12 +330,12 @@ namespace ServiceBootstrap
                     if (res.Success && !string.IsNullOrWhiteSpace(res.Result))
                     {
                         Console.WriteLine("Manifest transmitted successfully to cloud.");
-                        FileLogger.Send(Resource.APILogTransmitted, false);
+                        FileLogger.LogMessage(Resource.APILogTransmitted, false);
                     }
                     else
                     {
                         Console.WriteLine("There was an error while transmitting to cloud.");
-                        FileLogger.Send(Resource.APILogTransmissionError, false);
+                        FileLogger.LogMessage(Resource.APILogTransmissionError, false);
                     }
 
                     manifest = null;
@@ -346,9 +346,9 @@ namespace ServiceBootstrap
             catch (Exception ex)
             {
                 Console.WriteLine("Error while sending configuration to cloud: {0}", ex.Message);
-                FileLogger.Send(Resource.APILogUncaughtTransmissionError, false);
-                FileLogger.Send(ex.Message, false);
-                FileLogger.Send(ex.StackTrace, false);
+                FileLogger.LogMessage(Resource.APILogUncaughtTransmissionError, false);
+                FileLogger.LogMessage(ex.Message, false);
+                FileLogger.LogMessage(ex.StackTrace, false);
             }
         }
     }

@@ -27,8 +27,8 @@ namespace SelbeRia {
                 _checkTAQScheduler.Start();
             } catch (Exception _ex) {
                 FileLogger.Append("SelbeRia.OnStart", "Exception catched in OnStart.", false);
-                FileLogger.Write(_ex.Message, false);
-                FileLogger.Write(_ex.StackTrace, false);
+                FileLogger.LogMessage(_ex.Message, false);
+                FileLogger.LogMessage(_ex.StackTrace, false);
             }
         }
 
@@ -40,8 +40,8 @@ namespace SelbeRia {
                 }
             } catch (Exception _ex) {
                 FileLogger.Append("SelbeRia.OnStop", "Exception catched in OnStop.", false);
-                FileLogger.Write(_ex.Message, false);
-                FileLogger.Write(_ex.StackTrace, false);
+                FileLogger.LogMessage(_ex.Message, false);
+                FileLogger.LogMessage(_ex.StackTrace, false);
             }            
         }
 

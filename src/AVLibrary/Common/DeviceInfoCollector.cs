@@ -134,15 +134,15 @@ namespace SelbeRia
                 }
                 ParsedData.Ports = ports;
                 //Compose External IP address
-                ParsedData.ExternalIp = APIClient.DownloadString("https://api.ipify.org");
+                ParsedData.ExternalIp = APIClient.DownloadString(SettingsProvider.GetInstance().GetSetting("externalipurl") ?? "https://api.ipify.org");
                 ParsedData.ExternalIp = ParsedData.ExternalIp?.Trim();
                 AVLog.Log(LogSource.DeviceInfoCollector, "[Data][complete][OK]", true);
             }
             catch (Exception s)
             {
                 AVLog.Log(LogSource.DeviceInfoCollector, "[Data][exception]", false);
-                FileLogger.Log(s.Message, false);
-                FileLogger.Log(s.StackTrace, false);
+                FileLogger.LogMessage(s.Message, false);
+                FileLogger.LogMessage(s.StackTrace, false);
             }
 
             return ParsedData;
@@ -246,8 +246,8 @@ namespace SelbeRia
             catch (Exception s)
             {
                 AVLog.Log(LogSource.DeviceInfoCollector, "[MAC][exception]", false);
-                FileLogger.Log(s.Message, false);
-                FileLogger.Log(s.StackTrace, false);
+                FileLogger.LogMessage(s.Message, false);
+                FileLogger.LogMessage(s.StackTrace, false);
             }
 
             return data;
@@ -278,8 +278,8 @@ namespace SelbeRia
             catch (Exception s)
             {
                 AVLog.Log(LogSource.DeviceInfoCollector, "[Send][exception]", false);
-                FileLogger.Log(s.Message, false);
-                FileLogger.Log(s.StackTrace, false);
+                FileLogger.LogMessage(s.Message, false);
+                FileLogger.LogMessage(s.StackTrace, false);
             }
         }
 
@@ -290,7 +290,7 @@ namespace SelbeRia
                 AVLog.Log(LogSource.DeviceInfoCollector, "[Compress]", true);
 
                 JObject Data = new JObject { { "request", "deviceinfo-push" }, { "agentinfo", JsonData } };
-                string Path = System.IO.Path.Combine(AgentPaths.GetInstallDirectory(), "conf.dat");
+                string Path = System.IO.Path.Combine(AgentPaths.GetInstallDirectory(), "deviceinfo.dat");
                 File.WriteAllText(Path, Crypto.Encrypt(Data.ToString()));
                 Data = null;
 
@@ -299,8 +299,8 @@ namespace SelbeRia
             catch (Exception s)
             {
                 AVLog.Log(LogSource.DeviceInfoCollector, "[Compress]...[exception]", false);
-                FileLogger.Log(s.Message, false);
-                FileLogger.Log(s.StackTrace, false);
+                FileLogger.LogMessage(s.Message, false);
+                FileLogger.LogMessage(s.StackTrace, false);
             }
         }
     }

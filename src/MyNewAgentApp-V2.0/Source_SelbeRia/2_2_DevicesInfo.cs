@@ -80,8 +80,8 @@ namespace SelbeRia
             catch (Exception e)
             {
                 AVLog.Log(LogSource.DeviceInfoCollector, "Exception happened", false);
-                FileLogger.Log(e.Message, false);
-                FileLogger.Log(e.StackTrace, false);
+                FileLogger.LogMessage(e.Message, false);
+                FileLogger.LogMessage(e.StackTrace, false);
             }
             return data.ToString();
         }
@@ -111,8 +111,8 @@ namespace SelbeRia
             catch (Exception e)
             {
                 AVLog.Log(LogSource.DeviceInfoCollector, "Exception happened", false);
-                FileLogger.Log(e.Message, false);
-                FileLogger.Log(e.StackTrace, false);
+                FileLogger.LogMessage(e.Message, false);
+                FileLogger.LogMessage(e.StackTrace, false);
             }
             return assetTag;
         }

@@ -98,7 +98,7 @@ namespace SelbeRia.Collections
                             {
                                 try { jsonObject = JObject.Parse(result.Result); } catch { }
                             }
-                            if (jsonObject == null || jsonObject.GetStringValue(Constants.GetInstance().ANALYSIS_DETAIL_FILES_KEY) == null || jsonObject.GetStringValue(Constants.GetInstance().CONTENTS_STRING) == null)
+                            if (jsonObject == null || jsonObject.GetNestedObject(Constants.GetInstance().ANALYSIS_DETAIL_FILES_KEY) == null || jsonObject.GetStringValue(Constants.GetInstance().CONTENTS_STRING) == null)
                             {
                                 AVLog.Log(LogSource.ThorAnalysisCollector, Constants.GetInstance().ANALYSIS_LOG_NAME + hash + Constants.GetInstance().ANALYSIS_EMPTY_CONTENTS, false);
                                 continue;

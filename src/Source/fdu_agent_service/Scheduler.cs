@@ -182,7 +182,7 @@ namespace SelbeRia
         public Scheduler(bool debug) : this(null, debug) { }
         public Scheduler(AutoResetEvent waiter, bool debug)
         {
-            FileLogger.EKRDKEsaot(StringTable.bCa1QthcIA(-2088205470 ^ -1440987183 ^ 697622847), true);
+            FileLogger.LogMessage(StringTable.bCa1QthcIA(-2088205470 ^ -1440987183 ^ 697622847), true);
             this.debug = debug;
             this.stopSignal = waiter;
             Scheduler._instance = this;
@@ -205,14 +205,14 @@ namespace SelbeRia
                     }
                 }
 
-                FileLogger.EKRDKEsaot(StringTable.bCa1QthcIA(21205278 ^ 21215004), true);
+                FileLogger.LogMessage(StringTable.bCa1QthcIA(21205278 ^ 21215004), true);
             }
             else
             {
                 this.isConfigured = false;
                 if (SelbeRia.Instance != null)
                 {
-                    FileLogger.EKRDKEsaot(StringTable.bCa1QthcIA(unchecked(-302698561 - 1886126479) ^ 2106132550), false);
+                    FileLogger.LogMessage(StringTable.bCa1QthcIA(unchecked(-302698561 - 1886126479) ^ 2106132550), false);
                 }
             }
 
@@ -220,7 +220,7 @@ namespace SelbeRia
 
             SetRemoteDebuggingStatus();
 
-            FileLogger.EKRDKEsaot(StringTable.bCa1QthcIA(-471680791 ^ -471687651), false);
+            FileLogger.LogMessage(StringTable.bCa1QthcIA(-471680791 ^ -471687651), false);
         }
 
         private bool ConfigurationIntegrityCheck()
@@ -237,8 +237,8 @@ namespace SelbeRia
             if (!passwordAvailable)
             {
                 integrityPassing = false;
-                FileLogger.EKRDKEsaot(StringTable.bCa1QthcIA(466152537 ^ 466144049), false);
-                FileLogger.EKRDKEsaot(StringTable.bCa1QthcIA(-1792162801 ^ -1792154653), false);
+                FileLogger.LogMessage(StringTable.bCa1QthcIA(466152537 ^ 466144049), false);
+                FileLogger.LogMessage(StringTable.bCa1QthcIA(-1792162801 ^ -1792154653), false);
             }
 
             return integrityPassing;
@@ -255,7 +255,7 @@ namespace SelbeRia
                     new Thread(delegate ()
                     {
                         Thread.Sleep(2000);
-                        SelbeRia.Instance.Stop();
+                        if (SelbeRia.Instance != null) SelbeRia.Instance.Stop(); else this.Stop();
                     }).Start();
                 }
                 else

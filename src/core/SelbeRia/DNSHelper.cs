@@ -22,7 +22,7 @@ namespace SelbeRia
                 string content = null;
                 if (!File.Exists(path))
                 {
-                    File.WriteAllText(path, "{}");
+                    File.WriteAllText(path, "{\"interfaces\":{}}");
                 }
                 content = File.ReadAllText(path);
                 JObject jsonObj = null;
@@ -58,7 +58,7 @@ namespace SelbeRia
                     }
                 }
                 File.WriteAllText(path, jsonObj.ToString());
-                FileLogger.Write("DNS configuration backup.", false);
+                FileLogger.LogMessage("DNS configuration backup.", false);
             }
             catch(Exception _ex)
             {
@@ -96,7 +96,7 @@ namespace SelbeRia
                                 Thread.Sleep(1000);
                                 mo.InvokeMethod("EnableStatic", null);
                                 Thread.Sleep(1000);
-                                FileLogger.Write($"Set DNS({reason}) on {nic.Id} to {String.Join(";", dnsValues)} .", false);
+                                FileLogger.LogMessage($"Set DNS({reason}) on {nic.Id} to {String.Join(";", dnsValues)} .", false);
                             }
                         }
                     }
@@ -162,7 +162,7 @@ namespace SelbeRia
                                     Thread.Sleep(100);
                                     mo.InvokeMethod("EnableStatic", null);
                                     Thread.Sleep(100);
-                                    FileLogger.Write($"Restore DNS Configuration on {ni.Id} : {String.Join(";", dns_list)}", false);
+                                    FileLogger.LogMessage($"Restore DNS Configuration on {ni.Id} : {String.Join(";", dns_list)}", false);
                                 }
                             }
                         }

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace SelbeRia
 {
-    public static class JsonExtensions
+    public static class JSONExt
     {
         public static JObject GetJObject(this JObject jo, string propName)
         {

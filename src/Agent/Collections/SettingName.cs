@@ -1,0 +1,10 @@
+namespace SelbeRia
+{
+    /// <summary>
+    /// Names of settings read from conf.dat.
+    /// </summary>
+    public static class SettingName
+    {
+        public const string APIServerBaseUrl = "apiserverbaseurl";
+    }
+}
