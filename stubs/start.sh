@@ -53,6 +53,8 @@ s = {
     "externalipurl": url + "ip",
     "macroscanfolders": run + "/data/docs",
     "SysMonLogsEnabled": "true",
+    # Sysmon's event-log folder; its default (%SystemRoot%\...) would be a folder under the working directory here
+    "EventLogDirectory": run + "/sysmon",
 }
 for name in ["defaultapibaseaddress", "agent_api_location", "CollectUrl", "apiserverbaseurl",
              "deviceplugin2url", "inventoryserverurl", "hashpayloadurl"]:
@@ -99,8 +101,9 @@ mkdir -p "$SERVICES_STANDIN_DIR"
 "$RUN/api/ApiStandIn" "$RUN/data" "$PORT" > "$RUN/api.log" 2>&1 < /dev/null &
 API_PID=$!
 trap 'kill "$API_PID" 2> /dev/null || true' EXIT
+# No connection before it says it listens: a connection during HttpListener.Start can crash it (.NET on Linux).
 for i in $(seq 100); do
-    if python3 -c 'import sys, urllib.request; urllib.request.urlopen(sys.argv[1], timeout=1)' "${URL}ip" 2> /dev/null; then
+    if grep -q '^listening on' "$RUN/api.log" && python3 -c 'import sys, urllib.request; urllib.request.urlopen(sys.argv[1], timeout=1)' "${URL}ip" 2> /dev/null; then
         break
     fi
     if ! kill -0 "$API_PID" 2> /dev/null || [ "$i" = 100 ]; then
@@ -122,6 +125,8 @@ PREFIX=()
 if [ "$(cut -d' ' -f6 /proc/$$/stat)" = 0 ]; then
     PREFIX=(setsid)
 fi
+# Ctrl+C is for the program (it ends its run); this script then goes on, reports and cleans up.
+trap : INT
 rc=0
 "${PREFIX[@]}" "$APP/SelbeRia" "${ARGS[@]}" || rc=$?
 echo "requests recorded in $RUN/data/requests.jsonl"

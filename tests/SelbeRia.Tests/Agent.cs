@@ -54,8 +54,8 @@ namespace SelbeRia.Tests
         /// <summary>The settings stubs/start.sh writes, pointing at the API stand-in.</summary>
         public static JObject Settings(string install)
         {
-            JObject s = new JObject { { "password", "standin" }, { "di", "device-0001" }, { "diN", "device-0001" }, { "externalipurl", Api.Url + "ip" }, { "macroscanfolders", Path.Combine(Data, "docs") }, { "SysMonLogsEnabled", "true" } };
-            foreach (string key in new[] { "defaultapibaseaddress", "agent_api_location", "CollectUrl", "apiserverbaseurl", "deviceplugin2url", "inventoryserverurl", "hashpayloadurl" })
+            JObject s = new JObject { { "password", "standin" }, { "di", "device-0001" }, { "diN", "device-0001" }, { "externalipurl", Api.Url + "ip" }, { "macroscanfolders", Path.Combine(Data, "docs") }, { "SysMonLogsEnabled", "true" }, { "EventLogDirectory", Path.Combine(install, "SysmonDrv") } };
+            foreach (string key in new[] { "defaultapibaseaddress", "agent_api_location", "CollectUrl", "apiserverbaseurl", "deviceplugin2url", "inventoryserverurl", "hashpayloadurl", "collectionapiurl", "collectionapilogpath" })
             {
                 s[key] = Api.Url;
             }
@@ -76,9 +76,11 @@ namespace SelbeRia.Tests
             File.WriteAllText(file, all.ToString());
         }
 
+        /// <summary>Forgets the requests received and the responses changed by a test.</summary>
         public static void ClearRequests()
         {
             File.Delete(Api.RequestsFile);
+            File.Copy(Path.Combine(Repo, "stubs", "data", "responses.json"), Path.Combine(Data, "responses.json"), true);
         }
 
         /// <summary>The requests of one kind the stand-in received since the last ClearRequests.</summary>

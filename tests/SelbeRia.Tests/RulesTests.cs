@@ -4,6 +4,8 @@ using App.Json;
 using App.Text;
 using Newtonsoft.Json.Linq;
 using SelbeRia;
+using SelbeRia.Collections;
+using SelbeRia.Helpers;
 using Xunit;
 
 namespace SelbeRia.Tests
@@ -71,6 +73,52 @@ namespace SelbeRia.Tests
             ApiResult ok = new APIClient(Agent.Api.Url).Call(new JObject { { "Action", "unknown-kind" } });
             Assert.True(ok.Success);
             Assert.Equal("", ok.Result);
+        }
+
+        [Fact]
+        public void ThorRunsOnlyInItsDateWindowAndFrequency()
+        {
+            Agent.Init();
+            Agent.ClearRequests();
+            JObject row = (JObject)JObject.Parse(File.ReadAllText(Path.Combine(Agent.Data, "responses.json")))["get-thor-analysis"][0];
+            string[][] cases =
+            {
+                new[] { "always", "20000101-20991231", "1" },
+                new[] { "daily", "20000101-20991231", "0" },
+                new[] { "monthly", "20000101-20991231", "0" },
+                new[] { "always", "20000101-20010101", "0" },
+                new[] { "always", "2000", "0" },
+                new[] { "weekly", "20000101-20991231", "0" },
+            };
+            foreach (string[] c in cases)
+            {
+                row["version_log"] = new JObject { { "type", c[0] }, { "data", c[1] } };
+                Agent.SetResponse("get-thor-analysis", new JArray(row));
+                File.Delete(Agent.Api.RequestsFile);
+                new ThorAnalysisCollector().ThreadCollection();
+                Assert.Equal(int.Parse(c[2]), Agent.Requests("get-thor-analysis-detail").Count);
+            }
+        }
+
+        [Fact]
+        public void SigcheckResultIsCached()
+        {
+            Agent.Init();
+            string file = Path.Combine(Agent.Root, "cached.txt");
+            File.WriteAllText(file, "signed? " + Guid.NewGuid());
+            JObject first = SigCheckHelper.GetSigcheckResultFromCache(file);
+            string sigcheck = Path.Combine(Agent.Install, "sigcheck.exe");
+            File.Move(sigcheck, sigcheck + ".away");
+            try
+            {
+                Assert.Equal(first.ToString(), SigCheckHelper.GetSigcheckResultFromCache(file).ToString());
+                File.WriteAllText(file + ".new", "not looked up yet");
+                Assert.Null(SigCheckHelper.GetSigcheckResultFromCache(file + ".new"));
+            }
+            finally
+            {
+                File.Move(sigcheck + ".away", sigcheck);
+            }
         }
 
         [Fact]
