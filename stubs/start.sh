@@ -57,13 +57,11 @@ s = {
     "EventLogDirectory": run + "/sysmon",
 }
 for name in ["defaultapibaseaddress", "agent_api_location", "CollectUrl", "apiserverbaseurl",
-             "deviceplugin2url", "inventoryserverurl", "hashpayloadurl"]:
+             "deviceplugin2url", "inventoryserverurl", "hashpayloadurl", "collectionapiurl", "collectionapilogpath"]:
     s[name] = url
 for name in ["interval", "sysmoninterval", "eventloginterval", "indepthinterval", "macrointerval",
              "remediationinterval"]:
     s[name] = "1"
-# LEAD: Thor settings go here (the setting-name keys of Constants.cs: COLLECTION_API_URL_KEY,
-# COLLECTION_API_INSTALL_PATH_KEY, COLLECTION_API_LOG_PATH_KEY), e.g. s["<name>"] = url
 print(json.dumps(s))
 EOF
 printf '{}' | encrypt > "$APP/service.dat"

@@ -85,7 +85,7 @@ namespace SelbeRia.Tests
             string dir = Agent.Published();
             string program = Path.Combine(dir, "SelbeRia");
             Agent.ClearRequests();
-            string output = Agent.Run(program, "", dir, 60000, p =>
+            string output = Agent.Run("setsid", program, dir, 60000, p =>
             {
                 for (int i = 0; i < 300 && Agent.Requests("deviceinfo-push").Count == 0; i++) Thread.Sleep(100);
                 Process.Start("kill", "-INT " + p.Id).WaitForExit();
@@ -97,7 +97,7 @@ namespace SelbeRia.Tests
             settings.Remove("password");
             Agent.WriteSettings(settings, dir);
             Stopwatch watch = Stopwatch.StartNew();
-            Assert.Contains("Bye!", Agent.Run(program, "", dir, 30000));
+            Assert.Contains("Bye!", Agent.Run("setsid", program, dir, 30000));
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15));
             Agent.WriteSettings(Agent.Settings(dir), dir);
         }
