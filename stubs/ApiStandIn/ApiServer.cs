@@ -64,6 +64,12 @@ namespace ApiStandIn
             Stop();
         }
 
+        /// <summary>The request's kind: the value of the first kind key present in its body.</summary>
+        public static string KindOf(JObject body)
+        {
+            return KindKeys.Where(k => body[k] != null).Select(k => body[k].ToString()).FirstOrDefault();
+        }
+
         private static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -117,7 +123,7 @@ namespace ApiStandIn
                         Send(ctx, 400, Encoding.UTF8.GetBytes("{\"success\":false,\"result\":\"bad request\"}"), "application/json");
                         return;
                     }
-                    string kind = json is JObject ? KindKeys.Where(k => json[k] != null).Select(k => json[k].ToString()).FirstOrDefault() : null;
+                    string kind = json is JObject ? KindOf((JObject)json) : null;
                     JToken result = kind == null ? null : LoadResponses()[kind];
                     JObject answer = new JObject { ["success"] = true, ["result"] = result ?? "" };
                     Send(ctx, 200, Encoding.UTF8.GetBytes(answer.ToString(Formatting.None)), "application/json");

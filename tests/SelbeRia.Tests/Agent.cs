@@ -87,9 +87,7 @@ namespace SelbeRia.Tests
         public static List<JObject> Requests(string kind)
         {
             if (!File.Exists(Api.RequestsFile)) return new List<JObject>();
-            string[] keys = { "Action", "action", "c", "API", "request", "command", "type" };
-            return File.ReadAllLines(Api.RequestsFile).Select(JObject.Parse)
-                .Where(o => keys.Select(k => o[k]).FirstOrDefault(v => v != null)?.ToString() == kind).ToList();
+            return File.ReadAllLines(Api.RequestsFile).Select(JObject.Parse).Where(o => ApiServer.KindOf(o) == kind).ToList();
         }
 
         /// <summary>The program published once to its own folder with the tool stand-ins, settings and service configuration.</summary>

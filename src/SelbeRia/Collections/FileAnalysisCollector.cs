@@ -75,23 +75,13 @@ namespace SelbeRia.Collections
                         continue;
                     }
 
-                    // Signature through sigcheck.exe of the install folder (null when it cannot run)
-                    JObject signature = null;
-                    try
-                    {
-                        signature = SigCheckHelper.GetSigcheckResultFromCache(path);
-                    }
-                    catch (Exception ex)
-                    {
-                        AVLog.Log(LogSource.FileAnalysisCollector, "Signature failed for " + path + ": " + (ex.Message ?? ""), false);
-                    }
-
                     JObject file = new JObject();
                     file.Add("path", path);
                     file.Add("md5", FileHashes.ComputeMd5Hash(path));
                     file.Add("sha1", FileHashes.ComputeSha1Hash(path));
                     file.Add("sha256", FileHashes.ComputeSha256Hash(path));
-                    file.Add("signature", signature);
+                    // Signature through sigcheck.exe of the install folder (null when it cannot run)
+                    file.Add("signature", SigCheckHelper.GetSigcheckResultFromCache(path));
                     files.Add(file);
                 }
 
