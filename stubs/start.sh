@@ -2,7 +2,7 @@
 # Runs SelbeRia on this (non-Windows) machine against the stand-ins (DESIGN.md section 7):
 # publishes the program and the management API stand-in, writes the encrypted settings, copies the
 # tool stand-ins into the install folder, starts the API stand-in, then runs `<run>/app/SelbeRia "$@"`
-# (no argument: interactive mode; /install, /uninstall).
+# (no argument: interactive mode; /install, /uninstall, which first writes an example payload.dat where none is).
 # Env: SELBERIA_RUN (run folder, default /tmp/selberia-run), API_PORT (default: a free port),
 #      SKIP_PUBLISH=1 (reuse the last published program and stand-in if present).
 set -e
@@ -55,9 +55,10 @@ s = {
     "SysMonLogsEnabled": "true",
     # Sysmon's event-log folder; its default (%SystemRoot%\...) would be a folder under the working directory here
     "EventLogDirectory": run + "/sysmon",
+    "hashpayloadurl": url + "hash-payload",
 }
 for name in ["defaultapibaseaddress", "agent_api_location", "CollectUrl", "apiserverbaseurl",
-             "deviceplugin2url", "inventoryserverurl", "hashpayloadurl", "collectionapiurl", "collectionapilogpath"]:
+             "deviceplugin2url", "inventoryserverurl", "collectionapiurl", "collectionapilogpath"]:
     s[name] = url
 for name in ["interval", "sysmoninterval", "eventloginterval", "indepthinterval", "macrointerval",
              "remediationinterval"]:
@@ -65,6 +66,10 @@ for name in ["interval", "sysmoninterval", "eventloginterval", "indepthinterval"
 print(json.dumps(s))
 EOF
 printf '{}' | encrypt > "$APP/service.dat"
+# /uninstall sends the manifest the installer left in payload.dat: an example one where there is none.
+if [ "${1:-}" = /uninstall ] && [ ! -f "$APP/payload.dat" ]; then
+    printf '{"manifest":"{\\"mode\\":\\"local\\"}"}' | encrypt > "$APP/payload.dat"
+fi
 
 if [ -n "$DEBUG_FLAG_FILE" ]; then
     printf '%s' "$DEBUG_FLAG_TEXT" > "$APP/$DEBUG_FLAG_FILE"

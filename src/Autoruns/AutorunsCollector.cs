@@ -207,8 +207,10 @@ namespace SelbeRia.Autoruns
                 AVLog.Log(LogSource.AutorunsCollector, ex.Message??"", false);
                 AVLog.Log(LogSource.AutorunsCollector, ex.StackTrace??"", false);
             }
-
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Autoruns);            
+            finally
+            {
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Autoruns);
+            }
             AVLog.Log(LogSource.AutorunsCollector, $"collection completed", false);
 
         }

@@ -1,6 +1,7 @@
 // Stand-in for the management API server that commands the agents (DESIGN.md section 6).
 // HttpListener on 127.0.0.1: records every POST body in <data>/requests.jsonl and answers it from
-// <data>/responses.json; GET /ip answers the caller's address, other GETs serve <data>/files/.
+// <data>/responses.json by its kind (a kind key of the body, else the last URL path segment);
+// GET /ip answers the caller's address, other GETs serve <data>/files/.
 using System;
 using System.IO;
 using System.Linq;
@@ -64,7 +65,8 @@ namespace ApiStandIn
             Stop();
         }
 
-        /// <summary>The request's kind: the value of the first kind key present in its body.</summary>
+        /// <summary>The request's kind: the value of the first kind key present in its body (none: null, and the
+        /// server takes the last segment of the URL path).</summary>
         public static string KindOf(JObject body)
         {
             return KindKeys.Where(k => body[k] != null).Select(k => body[k].ToString()).FirstOrDefault();
@@ -108,23 +110,10 @@ namespace ApiStandIn
                     {
                         body = reader.ReadToEnd();
                     }
-                    JToken json = null;
-                    try
-                    {
-                        json = JToken.Parse(body);
-                    }
-                    catch
-                    {
-                        // not JSON: recorded as is, answered 400
-                    }
-                    Record(json != null ? json.ToString(Formatting.None) : body.Replace("\r", " ").Replace("\n", " "));
-                    if (json == null)
-                    {
-                        Send(ctx, 400, Encoding.UTF8.GetBytes("{\"success\":false,\"result\":\"bad request\"}"), "application/json");
-                        return;
-                    }
-                    string kind = json is JObject ? KindOf((JObject)json) : null;
-                    JToken result = kind == null ? null : LoadResponses()[kind];
+                    JToken json = JToken.Parse(body);
+                    Record(json.ToString(Formatting.None));
+                    string kind = (json is JObject ? KindOf((JObject)json) : null) ?? req.Url.Segments.Last().Trim('/');
+                    JToken result = LoadResponses()[kind];
                     JObject answer = new JObject { ["success"] = true, ["result"] = result ?? "" };
                     Send(ctx, 200, Encoding.UTF8.GetBytes(answer.ToString(Formatting.None)), "application/json");
                 }

@@ -70,10 +70,6 @@ namespace System.Management
                     {
                         inParameters.Values.TryGetValue("DNSServerSearchOrder", out dns);
                     }
-                    else if (args != null && args.Length > 0)
-                    {
-                        dns = args[0];
-                    }
                     SaveDns(target.Key, dns as string[]);
                     return 0;
                 case "Win32_NetworkAdapterConfiguration.enablestatic":
@@ -89,19 +85,17 @@ namespace System.Management
             {
                 case "win32_computersystem":
                     string domain = IPGlobalProperties.GetIPGlobalProperties().DomainName;
-                    return new[] { Row("Win32_ComputerSystem", null, "Name", Environment.MachineName, "Domain", string.IsNullOrEmpty(domain) ? "WORKGROUP" : domain,
+                    return new[] { Row("Win32_ComputerSystem", null, "Domain", string.IsNullOrEmpty(domain) ? "WORKGROUP" : domain,
                         "PartOfDomain", false, "UserName", Environment.MachineName + "\\" + Environment.UserName) };
                 case "win32_operatingsystem":
                     Dictionary<string, string> os = (ReadText("/etc/os-release") ?? "").Split('\n').Where(l => l.Contains('='))
                         .GroupBy(l => l.Substring(0, l.IndexOf('='))).ToDictionary(g => g.Key, g => g.First().Substring(g.Key.Length + 1).Trim().Trim('"'));
                     return new[] { Row("Win32_OperatingSystem", null, "Caption", os.GetValueOrDefault("PRETTY_NAME") ?? os.GetValueOrDefault("NAME") ?? "Linux") };
                 case "win32_networkadapter":
-                    return Interfaces().Select(i => Row("Win32_NetworkAdapter", i, "Name", i, "NetConnectionID", i, "MacAddress", Mac(i),
+                    return Interfaces().Select(i => Row("Win32_NetworkAdapter", i, "MacAddress", Mac(i),
                         "PNPDeviceID", PnpDeviceId(i), "Manufacturer", PnpDeviceId(i) == null ? "Linux" : "VEN_" + Hex(i, "vendor"))).ToList();
                 case "win32_networkadapterconfiguration":
-                    Dictionary<string, string[]> state = LoadState();
-                    return Interfaces().Select(i => Row("Win32_NetworkAdapterConfiguration", i, "SettingID", i, "Description", i, "MacAddress", Mac(i),
-                        "IPEnabled", true, "DNSServerSearchOrder", state.GetValueOrDefault(i))).ToList();
+                    return Interfaces().Select(i => Row("Win32_NetworkAdapterConfiguration", i, "SettingID", i, "MacAddress", Mac(i))).ToList();
                 case "win32_process":
                     return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(d => d.All(char.IsDigit)).Select(Process).Where(r => r != null).ToList();
                 case "win32_systemdriver":
@@ -126,9 +120,7 @@ namespace System.Management
             try
             {
                 string commandLine = File.ReadAllText(dir + "/cmdline").Replace('\0', ' ').TrimEnd();
-                string exe = Try(() => new FileInfo(dir + "/exe").LinkTarget);
-                return Row("Win32_Process", pid, "ProcessId", uint.Parse(pid), "Name", (ReadText(dir + "/comm") ?? "").Trim(),
-                    "ExecutablePath", exe, "CommandLine", commandLine.Length == 0 ? null : commandLine);
+                return Row("Win32_Process", pid, "ProcessId", uint.Parse(pid), "CommandLine", commandLine.Length == 0 ? null : commandLine);
             }
             catch (Exception)
             {

@@ -7,7 +7,6 @@ namespace System.Management
 {
     public enum ImpersonationLevel
     {
-        Default = 0,
         Impersonate = 3
     }
 
@@ -131,8 +130,6 @@ namespace System.Management
             this.items = items;
         }
 
-        public int Count => items.Count;
-
         public IEnumerator GetEnumerator() => items.GetEnumerator();
 
         public void Dispose()
@@ -181,18 +178,16 @@ namespace System.Management
             this.owner = owner;
         }
 
-        public PropertyData this[string propertyName] => new PropertyData(propertyName, owner.GetPropertyValue(propertyName));
+        public PropertyData this[string propertyName] => new PropertyData(owner.GetPropertyValue(propertyName));
     }
 
     public class PropertyData
     {
-        internal PropertyData(string name, object value)
+        internal PropertyData(object value)
         {
-            Name = name;
             Value = value;
         }
 
-        public string Name { get; private set; }
         public object Value { get; private set; }
 
         public bool IsArray => Value is Array;

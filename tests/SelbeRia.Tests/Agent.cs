@@ -54,8 +54,8 @@ namespace SelbeRia.Tests
         /// <summary>The settings stubs/start.sh writes, pointing at the API stand-in.</summary>
         public static JObject Settings(string install)
         {
-            JObject s = new JObject { { "password", "standin" }, { "di", "device-0001" }, { "diN", "device-0001" }, { "externalipurl", Api.Url + "ip" }, { "macroscanfolders", Path.Combine(Data, "docs") }, { "SysMonLogsEnabled", "true" }, { "EventLogDirectory", Path.Combine(install, "SysmonDrv") } };
-            foreach (string key in new[] { "defaultapibaseaddress", "agent_api_location", "CollectUrl", "apiserverbaseurl", "deviceplugin2url", "inventoryserverurl", "hashpayloadurl", "collectionapiurl", "collectionapilogpath" })
+            JObject s = new JObject { { "password", "standin" }, { "di", "device-0001" }, { "diN", "device-0001" }, { "externalipurl", Api.Url + "ip" }, { "macroscanfolders", Path.Combine(Data, "docs") }, { "SysMonLogsEnabled", "true" }, { "EventLogDirectory", Path.Combine(install, "SysmonDrv") }, { "hashpayloadurl", Api.Url + "hash-payload" } };
+            foreach (string key in new[] { "defaultapibaseaddress", "agent_api_location", "CollectUrl", "apiserverbaseurl", "deviceplugin2url", "inventoryserverurl", "collectionapiurl", "collectionapilogpath" })
             {
                 s[key] = Api.Url;
             }

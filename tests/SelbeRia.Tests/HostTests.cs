@@ -69,13 +69,13 @@ namespace SelbeRia.Tests
             Assert.Contains("Service already installed", Agent.Run(program, "/install", dir, 60000));
 
             Agent.ClearRequests();
-            JObject payload = new JObject { { "request", "hash-payload" }, { "manifest", new JObject { { "mode", "local" }, { "files", 3 } }.ToString() } };
+            JObject payload = new JObject { { "manifest", new JObject { { "mode", "local" }, { "files", 3 } }.ToString() } };
             File.WriteAllText(Path.Combine(dir, "payload.dat"), Crypto.Encrypt(payload.ToString()));
-            Agent.SetResponse("hash-payload", "received");
             string removed = Agent.Run(program, "/uninstall", dir, 60000);
             Assert.Contains("Manifest transmitted successfully to cloud.", removed);
             Assert.Contains("Service successfully uninstalled.", removed);
-            Assert.Equal(JTokenType.Null, JObject.Parse(Agent.Requests("hash-payload").Single()["manifest"].ToString())["mode"].Type);
+            JObject sent = JObject.Parse(File.ReadAllLines(Agent.Api.RequestsFile).Select(JObject.Parse).Single()["manifest"].ToString());
+            Assert.Equal(JTokenType.Null, sent["mode"].Type);
             Assert.Contains("There was an issue uninstalling the service.", Agent.Run(program, "/uninstall", dir, 60000));
         }
 

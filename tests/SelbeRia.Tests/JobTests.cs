@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using AgentStorage;
 using Newtonsoft.Json.Linq;
 using SelbeRia.Autoruns;
@@ -46,12 +47,17 @@ namespace SelbeRia.Tests
         }
 
         [Fact]
-        public void SysmonConfigurationIsApplied()
+        public void SysmonConfigurationReachesTheDriverOnce()
         {
             new SysmonLogCollector().ThreadCollection();
             Assert.Single(Agent.Requests("CollectSysmonConfiguration"));
-            JObject state = JObject.Parse(File.ReadAllText(Path.Combine(Agent.Install, "Custom\\Sysmon\\state.json")));
-            Assert.Equal(Agent.Api.Url, state["model"]["ServerURL"].ToString());
+            string driverState = Path.Combine(Agent.Install, "SysmonDrv", "Sysinternals", "Sysmon.state.json");
+            string hash = (string)JObject.Parse(File.ReadAllText(Path.Combine(Agent.Data, "responses.json")))["CollectSysmonConfiguration"][0]["RuleConfig"]["Hash"];
+            Assert.Equal(hash, JObject.Parse(File.ReadAllText(driverState))["sha256"].ToString());
+            Assert.True((bool)JObject.Parse(File.ReadAllText(Path.Combine(Agent.Install, "result.json")))["ConfigurationFound"]);
+            File.Delete(driverState);
+            new SysmonLogCollector().ThreadCollection();
+            Assert.False(File.Exists(driverState));
         }
 
         [Fact]
@@ -61,6 +67,17 @@ namespace SelbeRia.Tests
             Assert.Single(Agent.Requests("logspending"));
             JObject fetch = Agent.Requests("fetchevent-collection").First();
             Assert.Contains("Application", fetch.ToString());
+        }
+
+        [Fact]
+        public void EventLogsAreDueAgainAfterAnEmptyAnswer()
+        {
+            FieldInfo hasRun = typeof(Scheduler).GetField("hasEventLogRun", BindingFlags.NonPublic | BindingFlags.Instance);
+            hasRun.SetValue(Scheduler.Instance, false);
+            Agent.SetResponse("logspending", new JArray());
+            new EventLogCollector().ThreadCollection();
+            Assert.Single(Agent.Requests("logspending"));
+            Assert.True((bool)hasRun.GetValue(Scheduler.Instance));
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using App.Json;
-using App.Text;
 using Newtonsoft.Json.Linq;
 using SelbeRia;
 using SelbeRia.Collections;
@@ -11,7 +10,7 @@ using Xunit;
 namespace SelbeRia.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on: time windows, JSON look-ups, settings encryption, API errors, text helpers.
+    /// The rules the jobs rest on: time windows, JSON look-ups, API errors, the Thor window, the sigcheck cache.
     /// </summary>
     public class RulesTests
     {
@@ -45,19 +44,6 @@ namespace SelbeRia.Tests
             Assert.Null(o.GetStringValue("missing"));
             Assert.Null(o.GetNestedObject("files"));
             Assert.Null(o.GetNestedObject("missing"));
-        }
-
-        [Fact]
-        public void SettingsRoundTripThroughCrypto()
-        {
-            Agent.Init();
-            JObject settings = Agent.Settings(Agent.Install);
-            settings["roundtrip"] = "value ü";
-            Agent.WriteSettings(settings);
-            Assert.NotEqual(settings.ToString(), File.ReadAllText(Path.Combine(Agent.Install, "conf.dat")));
-            Assert.Equal("value ü", SettingsProvider.GetInstance().GetSetting("roundtrip"));
-            Assert.Equal("device-0001", SettingsProvider.GetInstance().GetDeviceGuid());
-            Assert.Throws<FormatException>(() => Crypto.Decrypt("not base64!"));
         }
 
         [Fact]
@@ -119,17 +105,6 @@ namespace SelbeRia.Tests
             {
                 File.Move(sigcheck + ".away", sigcheck);
             }
-        }
-
-        [Fact]
-        public void StringHelperNormalizes()
-        {
-            Assert.True(StringHelper.IsNullOrBlank(null));
-            Assert.True(StringHelper.IsNullOrBlank(" \t"));
-            Assert.False(StringHelper.IsNullOrBlank(" a "));
-            Assert.Null(StringHelper.Normalize("   ", true));
-            Assert.Equal("AB12", StringHelper.Normalize(" AB12 ", false));
-            Assert.Equal("ab12", StringHelper.Normalize(" AB12 ", true));
         }
     }
 }

@@ -68,11 +68,6 @@ namespace SelbeRia
                 AVLog.Log(LogSource.SettingsProvider, ex.Message ?? "", false);
                 AVLog.Log(LogSource.SettingsProvider, ex.StackTrace ?? "", false);
             }
-            finally
-            {
-                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.General);
-                AVLog.Log(LogSource.SettingsProvider, "SettingsCollector: collection finished", true);
-            }
         }
     }
 }

@@ -175,8 +175,10 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.EventLogCollector, ex.Message ?? "");
                 AVLog.Log(LogSource.EventLogCollector, ex.StackTrace ?? "");
             }
-
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.EventLog);
+            finally
+            {
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.EventLog);
+            }
 
             AVLog.Log(LogSource.EventLogCollector, "ThreadCollection - Exited");
         }

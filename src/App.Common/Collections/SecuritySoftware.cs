@@ -299,7 +299,10 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.SecuritySoftware, ex.Message ?? "");
                 AVLog.Log(LogSource.SecuritySoftware, ex.StackTrace ?? "");
             }
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.SecuritySoftware);
+            finally
+            {
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.SecuritySoftware);
+            }
             AVLog.Log(LogSource.SecuritySoftware, "Collection stopped", true);
         }
     }

@@ -246,8 +246,10 @@ namespace SelbeRia.Autoruns
                 AVLog.Log(LogSource.InventoryCollector, ex.Message ?? "", false);
                 AVLog.Log(LogSource.InventoryCollector, ex.StackTrace ?? "", false);
             }
-
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Inventory);
+            finally
+            {
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Inventory);
+            }
             AVLog.Log(LogSource.InventoryCollector, " ++++ ENDED Current Inventory Collect Thread ++++++", false);
         }
 

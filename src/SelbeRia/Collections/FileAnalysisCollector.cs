@@ -65,10 +65,9 @@ namespace SelbeRia.Collections
                 JArray files = new JArray();
                 foreach (JObject entry in entries.OfType<JObject>())
                 {
-                    JObject intervalSettings = JsonExtensions.GetNestedObject(entry, "scheduler");
-                    Scheduler.Instance.SetCollectionInterval(Scheduler.CollectionType.FileAnalysis, intervalSettings?["interval"]?.ToString());
+                    Scheduler.Instance.SetCollectionInterval(Scheduler.CollectionType.FileAnalysis, entry.GetNestedObject("scheduler")?.GetStringValue("interval"));
 
-                    string path = entry["path"]?.ToString();
+                    string path = entry.GetStringValue("path");
                     if (string.IsNullOrEmpty(path) || !File.Exists(path))
                     {
                         AVLog.Log(LogSource.FileAnalysisCollector, "File not found: " + (path ?? ""), false);
@@ -80,7 +79,6 @@ namespace SelbeRia.Collections
                     file.Add("md5", FileHashes.ComputeMd5Hash(path));
                     file.Add("sha1", FileHashes.ComputeSha1Hash(path));
                     file.Add("sha256", FileHashes.ComputeSha256Hash(path));
-                    // Signature through sigcheck.exe of the install folder (null when it cannot run)
                     file.Add("signature", SigCheckHelper.GetSigcheckResultFromCache(path));
                     files.Add(file);
                 }

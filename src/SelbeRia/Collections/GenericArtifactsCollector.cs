@@ -60,11 +60,11 @@ namespace SelbeRia.Collections
                 {
                     try
                     {
-                        Scheduler.Instance.SetCollectionInterval(Scheduler.CollectionType.GenericArtifacts, definition.GetNestedObject("scheduler")?["interval"]?.ToString());
-                        string artifactId = definition["artifact_id"]?.ToString() ?? "";
-                        string folder = Environment.ExpandEnvironmentVariables(definition["folder"]?.ToString() ?? "");
-                        string pattern = definition["pattern"]?.ToString() ?? "*";
-                        bool recursive = definition["recursive"]?.ToString().ToLower() == "true";
+                        Scheduler.Instance.SetCollectionInterval(Scheduler.CollectionType.GenericArtifacts, definition.GetNestedObject("scheduler")?.GetStringValue("interval"));
+                        string artifactId = definition.GetStringValue("artifact_id");
+                        string folder = Environment.ExpandEnvironmentVariables(definition.GetStringValue("folder") ?? "");
+                        string pattern = definition.GetStringValue("pattern") ?? "*";
+                        bool recursive = definition.GetBoolean("recursive");
                         if (!Directory.Exists(folder))
                         {
                             AVLog.Log(LogSource.GenericArtifactsCollector, "Artifact [" + artifactId + "]: folder not found: " + folder, false);

@@ -2,7 +2,6 @@ using App.Hashing;
 using App.Text;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 
@@ -40,27 +39,18 @@ namespace SelbeRia.Collections
                 }
 
                 JArray processes = new JArray();
-                Dictionary<string, string> hashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (Process p in Process.GetProcesses())
                 {
                     try
                     {
                         // Processes whose main module cannot be read are skipped
-                        string path = p.MainModule?.FileName;
-                        if (string.IsNullOrEmpty(path))
-                        {
-                            continue;
-                        }
-                        if (!hashes.ContainsKey(path))
-                        {
-                            hashes[path] = FileHashes.ComputeSha256Hash(path);
-                        }
+                        string path = p.MainModule.FileName;
 
                         JObject process = new JObject();
                         process.Add("pid", p.Id);
                         process.Add("name", p.ProcessName);
                         process.Add("path", StringHelper.ReplaceEnvironmentValues(path));
-                        process.Add("sha256", hashes[path]);
+                        process.Add("sha256", FileHashes.ComputeSha256Hash(path));
                         process.Add("file_version", FileVersionInfo.GetVersionInfo(path).FileVersion);
                         processes.Add(process);
                     }

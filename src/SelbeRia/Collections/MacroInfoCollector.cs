@@ -62,8 +62,7 @@ namespace SelbeRia.Collections
 
                 string[] folders = (SettingsProvider.GetInstance().GetSetting("macroscanfolders") ?? "")
                     .Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
-                    .Select(f => Environment.ExpandEnvironmentVariables(f.Trim()))
-                    .Where(f => f.Length > 0).ToArray();
+                    .Select(f => Environment.ExpandEnvironmentVariables(f.Trim())).ToArray();
                 if (folders.Length == 0)
                 {
                     AVLog.Log(LogSource.MacroInfoCollector, "No macro scan folders set", false);
@@ -71,7 +70,6 @@ namespace SelbeRia.Collections
                 }
 
                 JArray documents = new JArray();
-                HashSet<string> seen = new HashSet<string>();
                 EnumerationOptions options = new EnumerationOptions() { RecurseSubdirectories = true, IgnoreInaccessible = true };
                 foreach (string folder in folders)
                 {
@@ -82,7 +80,7 @@ namespace SelbeRia.Collections
                     }
                     foreach (string file in Directory.EnumerateFiles(folder, "*", options))
                     {
-                        if (!Extensions.Contains(Path.GetExtension(file)) || !seen.Add(Path.GetFullPath(file)))
+                        if (!Extensions.Contains(Path.GetExtension(file)))
                         {
                             continue;
                         }

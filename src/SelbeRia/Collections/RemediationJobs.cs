@@ -1,3 +1,4 @@
+using App.Json;
 using Newtonsoft.Json.Linq;
 using ProcessHelpers;
 using System;
@@ -56,20 +57,20 @@ namespace SelbeRia.Collections
 
                 foreach (JObject job in jobs.OfType<JObject>())
                 {
-                    string jobId = job["job_id"]?.ToString() ?? "";
-                    string action = job["action"]?.ToString() ?? "";
-                    string path = job["path"]?.ToString() ?? "";
-                    string window = job["window"]?.ToString();
+                    string jobId = job.GetStringValue("job_id");
+                    string action = job.GetStringValue("action");
+                    string path = job.GetStringValue("path");
+                    string window = job.GetStringValue("window");
                     string status = "done";
                     string message = "";
                     try
                     {
-                        if (!string.IsNullOrWhiteSpace(window) && !DateTime.Now.MatchInterval(window))
+                        if (window != null && !DateTime.Now.MatchInterval(window))
                         {
                             status = "skipped";
                             message = "Outside window " + window;
                         }
-                        else if ((action == "kill_process" || action == "delete_file") && path.Trim() == "")
+                        else if ((action == "kill_process" || action == "delete_file") && path == null)
                         {
                             // an empty path would match every process
                             status = "failed";

@@ -57,27 +57,21 @@ namespace SelbeRia.Collections
                 {
                     try
                     {
-                        Scheduler.Instance.SetCollectionInterval(Scheduler.CollectionType.SecurityControl, control.GetNestedObject("scheduler")?["interval"]?.ToString());
-                        string name = control["name"]?.ToString() ?? "";
-                        if (control["type"]?.ToString() != "dns")
+                        Scheduler.Instance.SetCollectionInterval(Scheduler.CollectionType.SecurityControl, control.GetNestedObject("scheduler")?.GetStringValue("interval"));
+                        string name = control.GetStringValue("name");
+                        if (control.GetStringValue("type") != "dns")
                         {
                             AVLog.Log(LogSource.SecurityControlCollector, "Unsupported control type for [" + name + "]", false);
                             continue;
                         }
 
                         // No hours: always active
-                        string hours = control["active_hours"]?.ToString();
-                        bool active = string.IsNullOrWhiteSpace(hours) || DateTime.Now.MatchInterval(hours);
+                        string hours = control.GetStringValue("active_hours");
+                        bool active = hours == null || DateTime.Now.MatchInterval(hours);
                         if (active)
                         {
-                            string[] servers = (control["dns_servers"] as JArray)?.Select(x => x.ToString()).Where(x => x.Trim() != "").ToArray() ?? new string[0];
-                            if (servers.Length == 0)
-                            {
-                                AVLog.Log(LogSource.SecurityControlCollector, "No DNS servers for [" + name + "]", false);
-                                continue;
-                            }
                             DNSHelper.Backup();
-                            DNSHelper.SetDNS(servers, name);
+                            DNSHelper.SetDNS(control.GetStringList("dns_servers").ToArray(), name);
                         }
                         else
                         {

@@ -276,7 +276,10 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.ThorAnalysisCollector, e.Message ?? "", false);
                 AVLog.Log(LogSource.ThorAnalysisCollector, e.StackTrace ?? "", false);
             }
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Thor);
+            finally
+            {
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.Thor);
+            }
             AVLog.Log(LogSource.ThorAnalysisCollector, Constants.GetInstance().ANALYSIS_COLLECTION_STOP, false);
         }
 

@@ -34,11 +34,6 @@ namespace SelbeRia
             ApiResult res = new ApiResult();
             try
             {
-                if (string.IsNullOrWhiteSpace(url))
-                {
-                    res.Raw = "No API address";
-                    return res;
-                }
                 using (StringContent content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json"))
                 using (HttpResponseMessage response = http.PostAsync(url, content).Result)
                 {
@@ -51,7 +46,6 @@ namespace SelbeRia
             }
             catch (Exception ex)
             {
-                res.Success = false;
                 res.Raw = res.Raw ?? (ex.GetBaseException().Message);
             }
             return res;

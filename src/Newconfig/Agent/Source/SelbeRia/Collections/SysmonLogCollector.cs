@@ -152,6 +152,7 @@ namespace SelbeRia.Collections
                                 if (File.Exists(resultsFilePath)) { File.Delete(resultsFilePath); }
 
                                 AVLog.Log(LogSource.SysmonLogCollector, "Copy " + tempSysmonXmlPath, true);
+                                File.Copy(latestConfig, tempSysmonXmlPath, true);
 
                                 JObject simModel = new JObject();
                                 simModel.Add("DeviceGuid", "Sysmon");
@@ -214,8 +215,10 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "");
                 AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "");
             }
-
-            Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.SysmonLog);
+            finally
+            {
+                Scheduler.Instance.CollectionFinished(Scheduler.CollectionType.SysmonLog);
+            }
 
             AVLog.Log(LogSource.SysmonLogCollector, "Sysmon Log Collecting Finished.");
         }
@@ -701,7 +704,7 @@ namespace SelbeRia.Collections
             {
                 if (File.Exists(path))
                 {
-                    ProcessStartInfo startInfo = new ProcessStartInfo("\"" + path + "\"");
+                    ProcessStartInfo startInfo = new ProcessStartInfo(path);
                     startInfo.Arguments = "-u "+ configPath + " -d";
                     startInfo.CreateNoWindow = true;
                     startInfo.UseShellExecute = false;
@@ -773,7 +776,7 @@ namespace SelbeRia.Collections
                 driverName = Environment.ExpandEnvironmentVariables(driverName);
                 if (File.Exists(driverName))
                 {
-                    Process process = Process.Start(new ProcessStartInfo("\"" + driverName + "\"")
+                    Process process = Process.Start(new ProcessStartInfo(driverName)
                     {
                         Arguments = "-u force",
                         CreateNoWindow = true,
@@ -831,7 +834,7 @@ namespace SelbeRia.Collections
                 bin = Environment.ExpandEnvironmentVariables(bin);
                 if (File.Exists(bin))
                 {
-                    ProcessStartInfo startInfo = new ProcessStartInfo("\"" + bin + "\"");
+                    ProcessStartInfo startInfo = new ProcessStartInfo(bin);
                     startInfo.Arguments = "-u \"" + newDriverPath + "\"";
                     startInfo.CreateNoWindow = true;
                     startInfo.UseShellExecute = false;
