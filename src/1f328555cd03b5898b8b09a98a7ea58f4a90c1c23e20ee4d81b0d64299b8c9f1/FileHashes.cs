@@ -28,7 +28,7 @@ namespace App.Hashing
             string result = null;
             try
             {
-                MD5 oHasher = MD5.Create();
+                using MD5 oHasher = MD5.Create();
                 byte[] bData = File.ReadAllBytes(filename);
                 result = SelbeRia.Crypto.BytesToHexString(oHasher.ComputeHash(bData)).ToUpper();
             }
@@ -46,7 +46,7 @@ namespace App.Hashing
             string result = null;
             try
             {
-                SHA256 oHasher = SHA256.Create();
+                using SHA256 oHasher = SHA256.Create();
                 byte[] bData = File.ReadAllBytes(filename);
                 result = SelbeRia.Crypto.BytesToHexString(oHasher.ComputeHash(bData)).ToUpper();
             }
@@ -64,7 +64,7 @@ namespace App.Hashing
             string result = null;
             try
             {
-                SHA1 oHasher = SHA1.Create();
+                using SHA1 oHasher = SHA1.Create();
                 byte[] bData = File.ReadAllBytes(filename);
                 result = SelbeRia.Crypto.BytesToHexString(oHasher.ComputeHash(bData)).ToUpper();
             }

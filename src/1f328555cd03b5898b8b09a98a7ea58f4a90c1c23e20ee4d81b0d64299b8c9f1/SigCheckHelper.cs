@@ -6,6 +6,7 @@ using System.Management;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using AgentStorage;
 using App.Hashing;
 
@@ -157,8 +158,8 @@ namespace SelbeRia.Helpers
 
                 result = new JObject() { { "CachedTime", DateTime.Now } };
 
-                var aa1 = lDatas[0].Split(new string[] { "," }, StringSplitOptions.None);
-                var aa2 = lDatas[1].Split(new string[] { "," }, StringSplitOptions.None);
+                var aa1 = Regex.Split(lDatas[0], ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
+                var aa2 = Regex.Split(lDatas[1], ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
 
                 for (int i = 0; i < aa1.Length; i++)
                 {
@@ -202,7 +203,7 @@ namespace SelbeRia.Helpers
                     if(String.IsNullOrEmpty(sHash))
                     {
                         sHash = FileHashes.ComputeSha256Hash(filePath);
-                        fileSHA256Cache.Add(filePath, sHash);
+                        fileSHA256Cache[filePath] = sHash;
                     }
 
                     var jtToken = jSigcheckResultCache[sHash];

@@ -80,7 +80,7 @@ namespace ServiceBootstrap
                     {
                         return new ArgumentPair { Name = x.ToLower(), Value = (string)null };
                     }
-                }).ToDictionary(x => x.Name, x => x);
+                }).GroupBy(x => x.Name).ToDictionary(x => x.Key, x => x.First());
 
             //
             // A command line request is handled in any session; without one we run the interactive mode in a

@@ -58,12 +58,6 @@ namespace System.Management
         {
             switch (target.ClassName + "." + method.ToLowerInvariant())
             {
-                case "Win32_ComputerSystem.getsessionusername":
-                    if (args != null && args.Length > 0)
-                    {
-                        args[0] = Environment.UserName;
-                    }
-                    return 0;
                 case "Win32_NetworkAdapterConfiguration.setdnsserversearchorder":
                     object dns = null;
                     if (inParameters != null)

@@ -1,11 +1,11 @@
 #!/usr/bin/env python3
-# Stand-in for logfetch.ps1 as EventLogCollector starts it ("-executionpolicy unrestricted -file <request> -exectype agent"):
+# Stand-in for logfetch.ps1 as EventLogCollector starts it through PowerShell ("<request> -exectype agent"):
 # reads the request file, takes the lines of each log named in filter.logName from eventlogs/<name>.txt beside
 # this script ("time|level|id|provider|message"), POSTs them to "url" as fetchevent-collection, writes the answer to "respath".
 import json, os, sys, urllib.request
 
 args = sys.argv[1:]
-req = json.load(open(next(args[i + 1] for i in range(len(args) - 1) if args[i].lower() == "-file")))
+req = json.load(open(args[0]))
 folder = os.path.join(os.path.dirname(os.path.abspath(__file__)), "eventlogs")
 events = []
 for log in req["filter"]["logName"]:

@@ -66,7 +66,7 @@ namespace SelbeRia.Tests
             string first = Agent.Run(program, "/install", dir, 60000);
             Assert.Contains("Service successfully installed.", first);
             Assert.Contains("Service started.", first);
-            Assert.Contains("Service already installed", Agent.Run(program, "/install", dir, 60000));
+            Assert.Contains("Service already installed", Agent.Run(program, "/install /INSTALL", dir, 60000));
 
             Agent.ClearRequests();
             JObject payload = new JObject { { "manifest", new JObject { { "mode", "local" }, { "files", 3 } }.ToString() } };

@@ -36,8 +36,11 @@ namespace SelbeRia.Tests
         [Fact]
         public void DeviceInfoIsPushedAndSettingsSurvive()
         {
+            var listener = Enumerable.Range(15000, 1000).Select(port => { try { var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port); l.Start(); return l; } catch { return null; } }).First(l => l != null);
             new DeviceInfoCollector().Collect();
+            listener.Stop();
             JObject info = JObject.Parse(Agent.Requests("deviceinfo-push").Single()["agentinfo"].ToString());
+            Assert.Contains(((System.Net.IPEndPoint)listener.LocalEndpoint).Port, info["ports"].Values<int>());
             Assert.Equal(Environment.MachineName, info["hostname"].ToString());
             Assert.Equal("127.0.0.1", info["external_ip"].ToString());
             Assert.False(string.IsNullOrEmpty(info["os"].ToString()));
@@ -49,10 +52,13 @@ namespace SelbeRia.Tests
         [Fact]
         public void SysmonConfigurationReachesTheDriverOnce()
         {
+            JArray definitions = (JArray)JObject.Parse(File.ReadAllText(Path.Combine(Agent.Data, "responses.json")))["CollectSysmonConfiguration"];
+            definitions.Insert(0, new JObject { { "SwrveGuid", "no-rule-configuration" } });
+            Agent.SetResponse("CollectSysmonConfiguration", definitions);
             new SysmonLogCollector().ThreadCollection();
             Assert.Single(Agent.Requests("CollectSysmonConfiguration"));
             string driverState = Path.Combine(Agent.Install, "SysmonDrv", "Sysinternals", "Sysmon.state.json");
-            string hash = (string)JObject.Parse(File.ReadAllText(Path.Combine(Agent.Data, "responses.json")))["CollectSysmonConfiguration"][0]["RuleConfig"]["Hash"];
+            string hash = (string)definitions[1]["RuleConfig"]["Hash"];
             Assert.Equal(hash, JObject.Parse(File.ReadAllText(driverState))["sha256"].ToString());
             Assert.True((bool)JObject.Parse(File.ReadAllText(Path.Combine(Agent.Install, "result.json")))["ConfigurationFound"]);
             File.Delete(driverState);
@@ -63,10 +69,14 @@ namespace SelbeRia.Tests
         [Fact]
         public void EventLogsAreFetched()
         {
+            JArray pending = (JArray)JObject.Parse(File.ReadAllText(Path.Combine(Agent.Data, "responses.json")))["logspending"];
+            pending.Insert(0, new JObject { { "operationUniqueId", "no-filter" } });
+            Agent.SetResponse("logspending", pending);
             new EventLogCollector().ThreadCollection();
             Assert.Single(Agent.Requests("logspending"));
-            JObject fetch = Agent.Requests("fetchevent-collection").First();
+            JObject fetch = Agent.Requests("fetchevent-collection").Single();
             Assert.Contains("Application", fetch.ToString());
+            Assert.Equal(pending[1]["operationUniqueId"].ToString(), fetch["opid"].ToString());
         }
 
         [Fact]

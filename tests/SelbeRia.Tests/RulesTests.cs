@@ -90,9 +90,11 @@ namespace SelbeRia.Tests
         public void SigcheckResultIsCached()
         {
             Agent.Init();
-            string file = Path.Combine(Agent.Root, "cached.txt");
+            string file = Path.Combine(Agent.Root, "cached, signed.txt");
+            Assert.Null(SigCheckHelper.GetSigcheckResultFromCache(file));
             File.WriteAllText(file, "signed? " + Guid.NewGuid());
             JObject first = SigCheckHelper.GetSigcheckResultFromCache(file);
+            Assert.Equal("Unsigned", first["Verified"].ToString());
             string sigcheck = Path.Combine(Agent.Install, "sigcheck.exe");
             File.Move(sigcheck, sigcheck + ".away");
             try
@@ -105,6 +107,15 @@ namespace SelbeRia.Tests
             {
                 File.Move(sigcheck + ".away", sigcheck);
             }
+        }
+
+        [Fact]
+        public void VersionsAndUnixTimesCountEveryPart()
+        {
+            Assert.False(VersionHelper.IsOK("1.2", "1.2.1"));
+            Assert.True(VersionHelper.IsOK("1.2.1", "1.2"));
+            Assert.Equal(0, new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToUnixUTCTime());
+            Assert.Equal(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc), 0L.FromUnixUTCToUTC());
         }
     }
 }

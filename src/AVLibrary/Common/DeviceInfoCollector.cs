@@ -88,8 +88,8 @@ namespace SelbeRia
                 //IP
                 var unicastIPAddressInformation = NetworkInterface.GetAllNetworkInterfaces().
                     Where(nic => nic != null && nic.OperationalStatus == OperationalStatus.Up && nic.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-                    .Select(nic => nic.GetIPProperties().UnicastAddresses).FirstOrDefault()?
-                    .Where(xx => xx != null && xx.Address != null && xx.Address.AddressFamily == AddressFamily.InterNetwork)?.FirstOrDefault();
+                    .SelectMany(nic => nic.GetIPProperties().UnicastAddresses)
+                    .Where(xx => xx != null && xx.Address != null && xx.Address.AddressFamily == AddressFamily.InterNetwork).FirstOrDefault();
 
                 ParsedData.IP = unicastIPAddressInformation?.Address?.ToString() ?? "127.0.0.1";
 
@@ -109,10 +109,7 @@ namespace SelbeRia
                 ManagementObjectSearcher qQuery = new ManagementObjectSearcher(new ObjectQuery("select " + Win32QuName + " from Win32_ComputerSystem"));
                 foreach (ManagementObject mObject in qQuery.Get())
                 {
-                    string[] returnStr = new string[2];
-                    Object[] args = returnStr;
-                    mObject.InvokeMethod("GetSessionUserName", args);
-                    Win32UserName = returnStr[0].ToString();
+                    Win32UserName = mObject[Win32QuName]?.ToString();
                     break;
                 }
                 ParsedData.UserName = Win32UserName;
@@ -186,7 +183,7 @@ namespace SelbeRia
                                 string Manufacturer = m["Manufacturer"]?.ToString();    // Manufacturer
                                 if (!String.IsNullOrEmpty(MAC))
                                 {
-                                    if (!Data.Any(x => x.MACAddress == MAC || VirtualBoxManufacturer.Any(ex => MAC.StartsWith(ex))))
+                                    if (!Data.Any(x => x.MACAddress == MAC) && !VirtualBoxManufacturer.Any(ex => MAC.StartsWith(ex) || (Manufacturer ?? "").StartsWith(ex, StringComparison.OrdinalIgnoreCase)))
                                     {
                                         Data.Add(new MacInfo { MACAddress = MAC, PNPDeviceID = PNPDeviceID, Manufacturer = Manufacturer });
 

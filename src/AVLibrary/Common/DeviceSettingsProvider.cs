@@ -40,7 +40,7 @@ namespace SelbeRia
         /// <returns></returns>
         public string GetSetting(String name)
         {
-            return DeviceConfFile[name]?.ToString();
+            return DeviceConfFile?[name]?.ToString();
         }
 
         /// <summary>

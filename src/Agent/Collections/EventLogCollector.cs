@@ -102,7 +102,7 @@ namespace SelbeRia.Collections
                         AVLog.Log(LogSource.EventLogCollector, "fetchlogsroutine file: " + psutpath, true);
                         AVLog.Log(LogSource.EventLogCollector, "fetchlogsroutine file: " + defpath, true);
 
-                        ProcessStartInfo psi = new ProcessStartInfo(psutpath);
+                        ProcessStartInfo psi = new ProcessStartInfo("powershell.exe");
 
                         //Deleting all files
                         if (File.Exists(defpath))
@@ -124,7 +124,7 @@ namespace SelbeRia.Collections
 
                         JObject newobj = new JObject();
                         newobj.Add("guid", guid);
-                        newobj.Add("opid", cmdpath);
+                        newobj.Add("opid", opid);
                         newobj.Add("url", SettingsProvider.GetInstance().GetSetting(SettingName.APIServerBaseUrl));
                         newobj.Add("respath", respath);
                         newobj.Add("isagent", true);
@@ -133,7 +133,10 @@ namespace SelbeRia.Collections
                         AVLog.Log(LogSource.EventLogCollector, "Created request jsonfile", true);
                         AVLog.Log(LogSource.EventLogCollector, "Creating jsonfile", true);
 
-                        psi.Arguments = "-executionpolicy unrestricted -file " + defpath + " -exectype agent";
+                        foreach (string arg in new[] { "-executionpolicy", "unrestricted", "-file", psutpath, defpath, "-exectype", "agent" })
+                        {
+                            psi.ArgumentList.Add(arg);
+                        }
                         psi.UseShellExecute = false;
                         psi.CreateNoWindow = true;
                         ProcessHelper.KillMatchingProcesses(psutpath, defpath);
@@ -159,6 +162,12 @@ namespace SelbeRia.Collections
                         AVLog.Log(LogSource.EventLogCollector, ex.Message ?? "");
                         AVLog.Log(LogSource.EventLogCollector, ex.StackTrace ?? "");
 
+                    }
+                    catch (Exception ex)
+                    {
+                        AVLog.Log(LogSource.EventLogCollector, "ThreadCollection - Execption", false);
+                        AVLog.Log(LogSource.EventLogCollector, ex.Message ?? "");
+                        AVLog.Log(LogSource.EventLogCollector, ex.StackTrace ?? "");
                     }
                 }
 

@@ -72,7 +72,7 @@ namespace SelbeRia
                         ports.Add(port);
                     }
                 }
-                data.Add("ports", ports);
+                data.Add("ports", new JArray(ports));
                 ports.Clear();
                 ports = null;
                 AVLog.Log(LogSource.DeviceInfoCollector, "Data To Send " + data.ToString(Newtonsoft.Json.Formatting.None), true);

@@ -75,7 +75,6 @@ namespace SelbeRia.Collections
         public readonly string ANALYSIS_DATA_DIRECTORY = "analysis";
         public readonly string ANALYSIS_DATA_FILE = "analysis-sent.json";
         public readonly string ANALYSIS_LAST_VERSION_CHECK_KEY = "last_sent";
-        public readonly string ANALYSIS_TEMP_FILE = "analysis-package.zip";
         public readonly string ANALYSIS_TAR_FILE = "analysis-package.zip";
         public readonly string ANALYSIS_CORTANA_TAR_FILE = "analysis-package.zip";
         public readonly string ANALYSIS_VERSION_FILE = "version.txt";

@@ -70,7 +70,7 @@ namespace SelbeRia.Collections
                             status = "skipped";
                             message = "Outside window " + window;
                         }
-                        else if ((action == "kill_process" || action == "delete_file") && path == null)
+                        else if ((action == "kill_process" || action == "delete_file") && string.IsNullOrEmpty(path))
                         {
                             // an empty path would match every process
                             status = "failed";

@@ -151,10 +151,14 @@ namespace SelbeRia.Collections
                                     new DirectoryInfo(resultPath).Create();
                                     ZipFile.ExtractToDirectory(tempFile, resultPath);
                                     AVLog.Log(LogSource.ThorAnalysisCollector, "Decompressed " + resultPath + " file.", false);
+                                    WriteVersion(resultPath, fileName, version);
                                 }
-                                catch { }
+                                catch (Exception e)
+                                {
+                                    AVLog.Log(LogSource.ThorAnalysisCollector, "Decompressing " + tempFile + " failed.", false);
+                                    AVLog.Log(LogSource.ThorAnalysisCollector, e.Message ?? "", false);
+                                }
                                 try { File.Delete(tempFile); } catch { }
-                                WriteVersion(resultPath, fileName, version);
                             }
                             try
                             {
@@ -542,8 +546,8 @@ namespace SelbeRia.Collections
 
                 if (contents != null && contents.Length > 0)
                 {
-                    result = Path.Combine(directory, Constants.GetInstance().ANALYSIS_TEMP_FILE);
-                    File.WriteAllBytes(Path.Combine(directory, Constants.GetInstance().ANALYSIS_TAR_FILE), contents);
+                    result = Path.Combine(directory, Constants.GetInstance().ANALYSIS_TAR_FILE);
+                    File.WriteAllBytes(result, contents);
                 }
                 else
                 {
@@ -573,8 +577,8 @@ namespace SelbeRia.Collections
 
                 if (contents != null && contents.Length > 0)
                 {
-                    result = Path.Combine(directory, Constants.GetInstance().ANALYSIS_TEMP_FILE);
-                    File.WriteAllBytes(Path.Combine(directory, Constants.GetInstance().ANALYSIS_CORTANA_TAR_FILE), contents);
+                    result = Path.Combine(directory, Constants.GetInstance().ANALYSIS_CORTANA_TAR_FILE);
+                    File.WriteAllBytes(result, contents);
                 }
                 else
                 {

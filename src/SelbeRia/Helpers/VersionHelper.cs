@@ -18,6 +18,10 @@ namespace SelbeRia.Helpers
                 {
                     bb.Add(StringResources.StringTable.bCa1QthcIA(unchecked(-1870917879 + 114291059) ^ -1756607936));
                 }
+                while (aa.Count < bb.Count)
+                {
+                    aa.Add(StringResources.StringTable.bCa1QthcIA(unchecked(-1870917879 + 114291059) ^ -1756607936));
+                }
 
                 for (int i = 0; i < aa.Count; i++)
                 {

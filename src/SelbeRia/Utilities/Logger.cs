@@ -81,7 +81,7 @@ namespace BackgroundLogging
 
         public static void LogAlways(string message)
         {
-            Append(null, message, true);
+            Append(null, message, false);
         }
 
         static string GetLogFileName()

@@ -553,6 +553,10 @@ namespace SelbeRia
                     }
 
                     localkey = localkey.OpenSubKey(currentSubKey, true);
+                    if (localkey == null)
+                    {
+                        continue;
+                    }
                     string[] allsubKeys = localkey.GetSubKeyNames();
                     Microsoft.Win32.RegistryKey targetKey = null;
                     foreach (string key in allsubKeys)
@@ -661,6 +665,10 @@ namespace SelbeRia
                     }
 
                     localkey = localkey.OpenSubKey(currentRegistryKey, true);
+                    if (localkey == null)
+                    {
+                        continue;
+                    }
                     string[] allsubKeys = localkey.GetSubKeyNames();
                     Microsoft.Win32.RegistryKey targetKey = null;
                     foreach (string key in allsubKeys)

@@ -62,7 +62,7 @@ namespace SelbeRia
             }
             catch(Exception _ex)
             {
-
+                FileLogger.LogMessage(_ex.Message, false);
             }
         }
 
@@ -102,11 +102,13 @@ namespace SelbeRia
                     }
                     catch(Exception _ex)
                     {
+                        FileLogger.LogMessage(_ex.Message, false);
                     }
                 }
             }
             catch(Exception _ex)
             {
+                FileLogger.LogMessage(_ex.Message, false);
             }
         }
         public static UInt32 SetDnsOrder(string id, string[] dnsValues)
@@ -142,6 +144,10 @@ namespace SelbeRia
                     if (jsonObj != null && jsonObj["interfaces"].Type != JTokenType.Null)
                     {
                         var _values = (JArray)jsonObj["interfaces"][key];
+                        if (_values == null)
+                        {
+                            continue;
+                        }
                         var dns_list = new List<string>();
                         foreach (var _value in _values) {
                             if (_value.Type == JTokenType.String) {
@@ -171,7 +177,7 @@ namespace SelbeRia
             }
             catch(Exception _ex)
             {
-
+                FileLogger.LogMessage(_ex.Message, false);
             }
         }
 

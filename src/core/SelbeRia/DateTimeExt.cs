@@ -7,25 +7,25 @@ namespace SelbeRia
     {
         public static long ToUnixUTCTime(this DateTime d)
         {
-            var date = d.ToUniversalTime().Subtract(new DateTime(1971, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+            var date = d.ToUniversalTime().Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
             return (long)date.TotalMilliseconds;
         }
 
         public static long ToUnixTime(this DateTime d)
         {
-            var date = d.ToLocalTime().Subtract(new DateTime(1971, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+            var date = d.ToLocalTime().Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
             return (long)date.TotalMilliseconds;
         }
 
         public static DateTime FromUnixUTCToLocal(this long value)
         {
-            DateTime systemDateTime = new DateTime(1971, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            DateTime systemDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             return systemDateTime.AddMilliseconds(value).ToLocalTime();
         }
 
         public static DateTime FromUnixUTCToUTC(this long value)
         {
-            DateTime systemDateTime = new DateTime(1971, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            DateTime systemDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             return systemDateTime.AddMilliseconds(value);
         }
 

@@ -160,14 +160,17 @@ namespace SelbeRia.Collections
                                 simModel.Add("ServerURL", SettingsProvider.GetInstance().GetSetting("CollectUrl"));
                                 simModel.Add("SensorGuid", ruleConfig["Guid"]);
                                 simModel.Add("BaseFolder", resultsFilePath);
-                                simModel.Add("Messaging", true);
+                                simModel.Add("Messaging", isMessaging);
 
                                 File.WriteAllText(tempSysmonXmlConfigLocation, simModel.ToString(Newtonsoft.Json.Formatting.None));
 
                                 AVLog.Log(LogSource.SysmonLogCollector, "Sysmon model saved.", true);
                                 AVLog.Log(LogSource.SysmonLogCollector, "Starting Sysmon install.", true);
 
-                                startInfo.Arguments = "-accepteula -C " + tempSysmonXmlConfigLocation + " -mt -firsttime ";
+                                foreach (string arg in new[] { "-accepteula", "-C", tempSysmonXmlConfigLocation, "-mt", "-firsttime" })
+                                {
+                                    startInfo.ArgumentList.Add(arg);
+                                }
                                 startInfo.UseShellExecute = false;
                                 startInfo.CreateNoWindow = true;
 
@@ -198,6 +201,12 @@ namespace SelbeRia.Collections
                     catch (EventLogNotFoundException e)
                     {
                         AVLog.Log(LogSource.SysmonLogCollector, "No results from RHS");
+                        AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "");
+                        AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "");
+                    }
+                    catch (Exception e)
+                    {
+                        AVLog.Log(LogSource.SysmonLogCollector, "Problem collecting messages.");
                         AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "");
                         AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "");
                     }
