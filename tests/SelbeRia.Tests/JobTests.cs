@@ -161,6 +161,15 @@ namespace SelbeRia.Tests
             Assert.Single(Agent.Requests("get-thor-analysis-detail"));
             Assert.Single(Agent.Requests("thor-analysis-result"));
             Assert.True(File.Exists(Path.Combine(AgentPaths.GetTempDirectory(), "local", "analysis-sent.json")));
+
+            string package = Path.Combine(Agent.Data, "files", "analysis", "thor-primary", "package", "1.0.0");
+            byte[] good = File.ReadAllBytes(package);
+            File.WriteAllText(package, "not a package");
+            Directory.Delete(Path.Combine(AgentPaths.GetTempDirectory(), "local", "analysis"), true);
+            File.Delete(Path.Combine(AgentPaths.GetTempDirectory(), "local", "analysis-sent.json"));
+            new ThorAnalysisCollector().ThreadCollection();
+            File.WriteAllBytes(package, good);
+            Assert.False(File.Exists(Path.Combine(AgentPaths.GetTempDirectory(), "local", "analysis", "ThorPrimary", "1.0.0", "version.txt")));
         }
 
         [Fact]
