@@ -158,8 +158,10 @@ namespace SelbeRia.Helpers
 
                 result = new JObject() { { "CachedTime", DateTime.Now } };
 
-                var aa1 = Regex.Split(lDatas[0], ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
-                var aa2 = Regex.Split(lDatas[1], ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
+                // a comma outside quotes: a quoted value such as a company name may hold commas
+                string separator = ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)";
+                var aa1 = Regex.Split(lDatas[0], separator);
+                var aa2 = Regex.Split(lDatas[1], separator);
 
                 for (int i = 0; i < aa1.Length; i++)
                 {

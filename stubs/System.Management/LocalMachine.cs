@@ -54,7 +54,7 @@ namespace System.Management
             return result;
         }
 
-        internal static uint Invoke(ManagementObject target, string method, ManagementBaseObject inParameters, object[] args)
+        internal static uint Invoke(ManagementObject target, string method, ManagementBaseObject inParameters)
         {
             switch (target.ClassName + "." + method.ToLowerInvariant())
             {

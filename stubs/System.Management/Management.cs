@@ -208,15 +208,15 @@ namespace System.Management
         internal string ClassName;
         internal string Key;
 
-        // Every method of the provided classes takes its input through the parameters object (or args).
+        // Every method of the provided classes takes its input through the parameters object.
         public ManagementBaseObject GetMethodParameters(string methodName) => new ManagementBaseObject();
 
-        public object InvokeMethod(string methodName, object[] args) => LocalMachine.Invoke(this, methodName, null, args);
+        public object InvokeMethod(string methodName, object[] args) => LocalMachine.Invoke(this, methodName, null);
 
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
         {
             ManagementBaseObject result = new ManagementBaseObject();
-            result["ReturnValue"] = LocalMachine.Invoke(this, methodName, inParameters, null);
+            result["ReturnValue"] = LocalMachine.Invoke(this, methodName, inParameters);
             return result;
         }
     }
