@@ -18,7 +18,7 @@ KEY=5345424552494144455244544f53454e534f52534552564943454b4559303031
 IV=44524454534e53525356434956303031
 encrypt() { openssl enc -aes-256-cbc -K "$KEY" -iv "$IV" -base64 -A; }
 
-# Debug switches, strings of src/Source/fdu_agent_service/StringTable.cs (keep in step with it):
+# Debug switches, strings of src/StringResources/StringTable.cs (keep in step with it):
 # DEBUG_FLAG_FILE/DEBUG_FLAG_TEXT = keys 8978/9000, the flag file in the install folder and its content
 # (Logger/AVLog CheckIfDebug: debug logging); DEBUG_ARG = key 9712, the command-line argument that
 # makes the Scheduler cycle every 10 s (the flag file does not); passed only when no argument is given.
