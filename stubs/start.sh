@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Runs SelbeRia on this (non-Windows) machine against the stand-ins (DESIGN.md section 7):
+# Runs SelbeRia on this (non-Windows) machine against the stand-ins:
 # publishes the program and the management API stand-in, writes the encrypted settings, copies the
 # tool stand-ins into the install folder, starts the API stand-in, then runs `<run>/app/SelbeRia "$@"`
 # (no argument: interactive mode; /install, /uninstall, which first writes an example payload.dat where none is).

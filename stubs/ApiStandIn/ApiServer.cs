@@ -1,4 +1,4 @@
-// Stand-in for the management API server that commands the agents (DESIGN.md section 6).
+// Stand-in for the management API server that commands the agents.
 // HttpListener on 127.0.0.1: records every POST body in <data>/requests.jsonl and answers it from
 // <data>/responses.json by its kind (a kind key of the body, else the last URL path segment);
 // GET /ip answers the caller's address, other GETs serve <data>/files/.
