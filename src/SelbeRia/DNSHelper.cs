@@ -113,7 +113,7 @@ namespace SelbeRia
         }
         public static UInt32 SetDnsOrder(string id, string[] dnsValues)
         {
-            UInt32 uittt = UInt32.MaxValue;
+            UInt32 returnValue = UInt32.MaxValue;
 
             var managementObjects = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID = '" + EscapeWql(id) + "'").Get();
             foreach (ManagementObject managementObject in managementObjects)
@@ -122,11 +122,11 @@ namespace SelbeRia
                 if (_parameters != null)
                 {
                     _parameters["DNSServerSearchOrder"] = dnsValues;
-                    uittt = (UInt32)(managementObject.InvokeMethod("SetDNSServerSearchOrder", _parameters, null))["ReturnValue"];
+                    returnValue = (UInt32)(managementObject.InvokeMethod("SetDNSServerSearchOrder", _parameters, null))["ReturnValue"];
                 }
             }
 
-            return uittt;
+            return returnValue;
         }
         public static void RestoreDNS()
         {

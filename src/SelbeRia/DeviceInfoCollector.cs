@@ -20,8 +20,6 @@ namespace SelbeRia
 {
     public class DeviceInfoCollector
     {
-        private System.Threading.Thread Th = null;
-
         public DeviceInfoCollector()
         {
             Console.WriteLine("[ThreadCollectorInfo][New]");
@@ -104,12 +102,12 @@ namespace SelbeRia
 
                 ParsedData.OS = OSName?.ToString() ?? "Unknown";
                 //-UserName
-                var Win32QuName = "UserName";
+                var userNameProperty = "UserName";
                 string Win32UserName = null;
-                ManagementObjectSearcher qQuery = new ManagementObjectSearcher(new ObjectQuery("select " + Win32QuName + " from Win32_ComputerSystem"));
+                ManagementObjectSearcher qQuery = new ManagementObjectSearcher(new ObjectQuery("select " + userNameProperty + " from Win32_ComputerSystem"));
                 foreach (ManagementObject mObject in qQuery.Get())
                 {
-                    Win32UserName = mObject[Win32QuName]?.ToString();
+                    Win32UserName = mObject[userNameProperty]?.ToString();
                     break;
                 }
                 ParsedData.UserName = Win32UserName;

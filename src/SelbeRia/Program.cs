@@ -74,11 +74,11 @@ namespace ServiceBootstrap
                     if (x.Contains('='))
                     {
                         string[] tokens = x.Split("=".ToCharArray());
-                        return new ArgumentPair { Name = tokens[0].Trim().ToLower(), Value = ((tokens.Length > 1) ? tokens[1].Trim().ToLower() : (string)null) };
+                        return new ArgumentPair { Name = tokens[0].Trim().ToLower(), Value = ((tokens.Length > 1) ? tokens[1].Trim().ToLower() : null) };
                     }
                     else
                     {
-                        return new ArgumentPair { Name = x.ToLower(), Value = (string)null };
+                        return new ArgumentPair { Name = x.ToLower(), Value = null };
                     }
                 }).GroupBy(x => x.Name).ToDictionary(x => x.Key, x => x.First());
 

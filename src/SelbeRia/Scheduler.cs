@@ -175,14 +175,14 @@ namespace SelbeRia
                     Scheduler._instance.collectionMinutesMacro = collectionMinutes;
                     break;
             }
-            FileLogger.Append(StringTable.bCa1QthcIA(1406803387 ^ 1406810295), string.Format(StringTable.bCa1QthcIA(-849574708 ^ -849567358), collectionType, intervalAsString), false);
+            FileLogger.Append(StringTable.GetString(1406803387 ^ 1406810295), string.Format(StringTable.GetString(-849574708 ^ -849567358), collectionType, intervalAsString), false);
         }
 
         public Scheduler() : this(null, false) { }
         public Scheduler(bool debug) : this(null, debug) { }
         public Scheduler(AutoResetEvent waiter, bool debug)
         {
-            FileLogger.LogMessage(StringTable.bCa1QthcIA(-2088205470 ^ -1440987183 ^ 697622847), true);
+            FileLogger.LogMessage(StringTable.GetString(-2088205470 ^ -1440987183 ^ 697622847), true);
             this.debug = debug;
             this.stopSignal = waiter;
             Scheduler._instance = this;
@@ -198,21 +198,21 @@ namespace SelbeRia
                 List<string> argList = Environment.GetCommandLineArgs().ToList();
                 foreach(string arg in argList)
                 {
-                    if(arg == StringTable.bCa1QthcIA(-95778265 ^ -95768617))
+                    if(arg == StringTable.GetString(-95778265 ^ -95768617))
                     {
                         this.debug = true;
                         break;
                     }
                 }
 
-                FileLogger.LogMessage(StringTable.bCa1QthcIA(21205278 ^ 21215004), true);
+                FileLogger.LogMessage(StringTable.GetString(21205278 ^ 21215004), true);
             }
             else
             {
                 this.isConfigured = false;
                 if (SelbeRia.Instance != null)
                 {
-                    FileLogger.LogMessage(StringTable.bCa1QthcIA(unchecked(-302698561 - 1886126479) ^ 2106132550), false);
+                    FileLogger.LogMessage(StringTable.GetString(unchecked(-302698561 - 1886126479) ^ 2106132550), false);
                 }
             }
 
@@ -220,7 +220,7 @@ namespace SelbeRia
 
             SetRemoteDebuggingStatus();
 
-            FileLogger.LogMessage(StringTable.bCa1QthcIA(-471680791 ^ -471687651), false);
+            FileLogger.LogMessage(StringTable.GetString(-471680791 ^ -471687651), false);
         }
 
         private bool ConfigurationIntegrityCheck()
@@ -228,7 +228,7 @@ namespace SelbeRia
             bool integrityPassing = true;
 
             bool passwordAvailable = false;
-            string password = SettingsProvider.GetInstance().GetSetting(StringTable.bCa1QthcIA(-667683379 ^ -667683611));
+            string password = SettingsProvider.GetInstance().GetSetting(StringTable.GetString(-667683379 ^ -667683611));
             if (!string.IsNullOrEmpty(password))
             {
                 passwordAvailable = true;
@@ -237,8 +237,8 @@ namespace SelbeRia
             if (!passwordAvailable)
             {
                 integrityPassing = false;
-                FileLogger.LogMessage(StringTable.bCa1QthcIA(466152537 ^ 466144049), false);
-                FileLogger.LogMessage(StringTable.bCa1QthcIA(-1792162801 ^ -1792154653), false);
+                FileLogger.LogMessage(StringTable.GetString(466152537 ^ 466144049), false);
+                FileLogger.LogMessage(StringTable.GetString(-1792162801 ^ -1792154653), false);
             }
 
             return integrityPassing;
@@ -248,10 +248,10 @@ namespace SelbeRia
         {
             try
             {
-                FileLogger.Append(StringTable.bCa1QthcIA(-714963606 ^ 951259135 ^ -305028523), $"{StringTable.bCa1QthcIA(unchecked(1285445614 + 409212576) ^ 1694647916)}", true);
+                FileLogger.Append(StringTable.GetString(-714963606 ^ 951259135 ^ -305028523), $"{StringTable.GetString(unchecked(1285445614 + 409212576) ^ 1694647916)}", true);
                 if (!this.isConfigured)
                 {
-                    FileLogger.Append(StringTable.bCa1QthcIA(unchecked(-(-1211292655)) ^ 1211298607), StringTable.bCa1QthcIA(1850928276 << 4 ^ -449912746), false);
+                    FileLogger.Append(StringTable.GetString(unchecked(-(-1211292655)) ^ 1211298607), StringTable.GetString(1850928276 << 4 ^ -449912746), false);
                     new Thread(delegate ()
                     {
                         Thread.Sleep(2000);
@@ -270,15 +270,15 @@ namespace SelbeRia
                     this.mainThread.Start();
 
                     Console.ForegroundColor = ConsoleColor.Green;
-                    Console.WriteLine(StringTable.bCa1QthcIA(-1743361372 ^ -1743371318));
-                    FileLogger.Append(StringTable.bCa1QthcIA(1954507371 ^ 1954497195), StringTable.bCa1QthcIA(unchecked(-(797657232)) ^ -797663508), false);
+                    Console.WriteLine(StringTable.GetString(-1743361372 ^ -1743371318));
+                    FileLogger.Append(StringTable.GetString(1954507371 ^ 1954497195), StringTable.GetString(unchecked(-(797657232)) ^ -797663508), false);
                 }
             }
             catch (Exception ex)
             {
-                FileLogger.Append(StringTable.bCa1QthcIA(-41468702 ^ -41479134), StringTable.bCa1QthcIA(unchecked(-(-86360034)) ^ 86349372), false);
-                FileLogger.Append(StringTable.bCa1QthcIA(~-1096461297 ^ 1096450864), ex.Message ?? "", false);
-                FileLogger.Append(StringTable.bCa1QthcIA(~-926508492 ^ 926502155), ex.StackTrace ?? "", false);
+                FileLogger.Append(StringTable.GetString(-41468702 ^ -41479134), StringTable.GetString(unchecked(-(-86360034)) ^ 86349372), false);
+                FileLogger.Append(StringTable.GetString(~-1096461297 ^ 1096450864), ex.Message ?? "", false);
+                FileLogger.Append(StringTable.GetString(~-926508492 ^ 926502155), ex.StackTrace ?? "", false);
             }
         }
 
@@ -291,12 +291,12 @@ namespace SelbeRia
                 this.stopSignal.Set();
             }
 
-            FileLogger.Append(StringTable.bCa1QthcIA(-1966439627 ^ -1966429907), StringTable.bCa1QthcIA(unchecked(-(1828339580)) ^ -1828328772), false);
+            FileLogger.Append(StringTable.GetString(-1966439627 ^ -1966429907), StringTable.GetString(unchecked(-(1828339580)) ^ -1828328772), false);
         }
 
         private void DoWork()
         {
-            FileLogger.Append(StringTable.bCa1QthcIA(~-646626724 ^ 646617039), StringTable.bCa1QthcIA(1723431832 ^ 1723420936), true);
+            FileLogger.Append(StringTable.GetString(~-646626724 ^ 646617039), StringTable.GetString(1723431832 ^ 1723420936), true);
             int minuteCounter = 10;
             int sysmonCounter = 10;
             int eventLogCounter = 10;
@@ -310,12 +310,12 @@ namespace SelbeRia
             int secctrlcounter = 10;
             int thorCounter = 10;
             int rjCounter = 10;
-            int didsCounter = 10;
+            int gaCounter = 10;
             try
             {
-                FileLogger.Append(StringTable.bCa1QthcIA(459088781 ^ 459082209), StringTable.bCa1QthcIA(1690265149 >> 5 ^ 52810233), true);
-                AgentPaths.SetLogDirectory(Path.Combine(AgentPaths.GetInstallDirectory(), StringTable.bCa1QthcIA(74051535 ^ 74055137)));
-                AgentPaths.SetBackupDirectory(Path.Combine(AgentPaths.GetInstallDirectory(), StringTable.bCa1QthcIA(unchecked(-(1726272231)) ^ -1726282209)));
+                FileLogger.Append(StringTable.GetString(459088781 ^ 459082209), StringTable.GetString(1690265149 >> 5 ^ 52810233), true);
+                AgentPaths.SetLogDirectory(Path.Combine(AgentPaths.GetInstallDirectory(), StringTable.GetString(74051535 ^ 74055137)));
+                AgentPaths.SetBackupDirectory(Path.Combine(AgentPaths.GetInstallDirectory(), StringTable.GetString(unchecked(-(1726272231)) ^ -1726282209)));
 
                 if (!Directory.Exists(AgentPaths.GetLogDirectory()))
                 {
@@ -332,28 +332,28 @@ namespace SelbeRia
                     Directory.CreateDirectory(AgentPaths.GetTempDirectory());
                 }
                 
-                if (!Directory.Exists(Path.Combine(AgentPaths.GetTempDirectory(), StringTable.bCa1QthcIA(unchecked(-(-1711035797)) ^ 1711030797))))
+                if (!Directory.Exists(Path.Combine(AgentPaths.GetTempDirectory(), StringTable.GetString(unchecked(-(-1711035797)) ^ 1711030797))))
                 {
-                    Directory.CreateDirectory(Path.Combine(AgentPaths.GetTempDirectory(), StringTable.bCa1QthcIA(-1909994576 << 3 ^ 1899907608)));
+                    Directory.CreateDirectory(Path.Combine(AgentPaths.GetTempDirectory(), StringTable.GetString(-1909994576 << 3 ^ 1899907608)));
                 }
                 
 
-                FileLogger.Append(StringTable.bCa1QthcIA(-466356731 ^ -466363287), StringTable.bCa1QthcIA(294977729 >> 6 ^ 4620049), false);
+                FileLogger.Append(StringTable.GetString(-466356731 ^ -466363287), StringTable.GetString(294977729 >> 6 ^ 4620049), false);
             }
             catch (Exception ex)
             {
-                FileLogger.Append(StringTable.bCa1QthcIA(1022521366 ^ 1022515834), StringTable.bCa1QthcIA(unchecked(-(778969210)) ^ -778963772), false);
-                FileLogger.Append(StringTable.bCa1QthcIA(unchecked(-(797657232)) ^ -797663972), ex.Message ?? "", false);
-                FileLogger.Append(StringTable.bCa1QthcIA(459088781 ^ 459082209), ex.StackTrace ?? "", false);
+                FileLogger.Append(StringTable.GetString(1022521366 ^ 1022515834), StringTable.GetString(unchecked(-(778969210)) ^ -778963772), false);
+                FileLogger.Append(StringTable.GetString(unchecked(-(797657232)) ^ -797663972), ex.Message ?? "", false);
+                FileLogger.Append(StringTable.GetString(459088781 ^ 459082209), ex.StackTrace ?? "", false);
             }
 
             while (this.keepRunning)
             {
-                FileLogger.Append(StringTable.bCa1QthcIA(1296607145 ^ 1296600517), StringTable.bCa1QthcIA(-849574708 ^ -849563816), true);
+                FileLogger.Append(StringTable.GetString(1296607145 ^ 1296600517), StringTable.GetString(-849574708 ^ -849563816), true);
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
 
-                FileLogger.Append(StringTable.bCa1QthcIA(-1474279996 ^ -1474269272), StringTable.bCa1QthcIA(-2088205470 ^ -1440987183 ^ 697626469), false);
+                FileLogger.Append(StringTable.GetString(-1474279996 ^ -1474269272), StringTable.GetString(-2088205470 ^ -1440987183 ^ 697626469), false);
 
                 if (minuteCounter >= this.collectionMinutes)
                 {
@@ -363,15 +363,15 @@ namespace SelbeRia
                     DeviceInfoCollector deviceInfoCollector = new DeviceInfoCollector();
                     deviceInfoCollector.Collect();
 
-                    FileLogger.Append(StringTable.bCa1QthcIA(-31108246 << 6 ^ -1990922004), StringTable.bCa1QthcIA(-482807847 ^ -482819125), true);
+                    FileLogger.Append(StringTable.GetString(-31108246 << 6 ^ -1990922004), StringTable.GetString(-482807847 ^ -482819125), true);
                     AgentPaths.ClearTempFiles();
 
-                    FileLogger.Append(StringTable.bCa1QthcIA(unchecked(1950187251 - -693901497) ^ -1650868800), StringTable.bCa1QthcIA(-1152140523 ^ -1152149647), false);
+                    FileLogger.Append(StringTable.GetString(unchecked(1950187251 - -693901497) ^ -1650868800), StringTable.GetString(-1152140523 ^ -1152149647), false);
                    
-                    SetCollectionInterval(CollectionType.General, SettingsProvider.GetInstance().GetSetting(StringTable.bCa1QthcIA(1983883082 ^ 1983876090)));
+                    SetCollectionInterval(CollectionType.General, SettingsProvider.GetInstance().GetSetting(StringTable.GetString(1983883082 ^ 1983876090)));
 
                     minuteCounter = 0;
-                    FileLogger.Append(StringTable.bCa1QthcIA(-648886065 >> 5 ^ -20267990), string.Format(StringTable.bCa1QthcIA(-216267032 << 4 ^ 834683460), this.collectionMinutes), false);
+                    FileLogger.Append(StringTable.GetString(-648886065 >> 5 ^ -20267990), string.Format(StringTable.GetString(-216267032 << 4 ^ 834683460), this.collectionMinutes), false);
                 }
 
                 if (sysmonCounter >= collectionMinutesSysmon && hasSysmonRun)
@@ -380,7 +380,7 @@ namespace SelbeRia
                     Collections.SysmonLogCollector sysmonCollector = new Collections.SysmonLogCollector();
                     sysmonCollector.Collect();
 
-                    SetCollectionInterval(CollectionType.SysmonLog, SettingsProvider.GetInstance().GetSetting(StringTable.bCa1QthcIA(unchecked(-1870917879 + 114291059) ^ -1756615306)));
+                    SetCollectionInterval(CollectionType.SysmonLog, SettingsProvider.GetInstance().GetSetting(StringTable.GetString(unchecked(-1870917879 + 114291059) ^ -1756615306)));
 
                     sysmonCounter = 0;
                 }
@@ -391,7 +391,7 @@ namespace SelbeRia
                     Collections.EventLogCollector eventLogCollector = new Collections.EventLogCollector();
                     eventLogCollector.Collect();
 
-                    SetCollectionInterval(CollectionType.EventLog, SettingsProvider.GetInstance().GetSetting(StringTable.bCa1QthcIA(unchecked(889471991 - -1791904260) ^ -1613586239)));
+                    SetCollectionInterval(CollectionType.EventLog, SettingsProvider.GetInstance().GetSetting(StringTable.GetString(unchecked(889471991 - -1791904260) ^ -1613586239)));
 
                     eventLogCounter = 0;
                 }
@@ -402,7 +402,7 @@ namespace SelbeRia
                     Collections.InDepthAnalysis inDepthCollector = new Collections.InDepthAnalysis();
                     inDepthCollector.Collect();
 
-                    SetCollectionInterval(CollectionType.InDepth, SettingsProvider.GetInstance().GetSetting(StringTable.bCa1QthcIA(294977729 >> 6 ^ 4618605)));
+                    SetCollectionInterval(CollectionType.InDepth, SettingsProvider.GetInstance().GetSetting(StringTable.GetString(294977729 >> 6 ^ 4618605)));
 
                     inDepthCounter = 0;
                 }
@@ -414,7 +414,7 @@ namespace SelbeRia
 
                     collector.Collect();
 
-                    SetCollectionInterval(CollectionType.Macro, SettingsProvider.GetInstance().GetSetting(StringTable.bCa1QthcIA(1901008640 ^ 1901017756)));
+                    SetCollectionInterval(CollectionType.Macro, SettingsProvider.GetInstance().GetSetting(StringTable.GetString(1901008640 ^ 1901017756)));
 
                     macroCounter = 0;
                 }
@@ -440,8 +440,8 @@ namespace SelbeRia
                 if (secswCounter >= collectionMinutesSecuritySoftware && hasSecuritySoftwareRun)
                 {
                     hasSecuritySoftwareRun = false;
-                    Collections.SecuritySoftware sssCollector = new Collections.SecuritySoftware();
-                    sssCollector.Collect();
+                    Collections.SecuritySoftware secswCollector = new Collections.SecuritySoftware();
+                    secswCollector.Collect();
 
                     secswCounter = 0;
                 }
@@ -488,18 +488,18 @@ namespace SelbeRia
                     Collections.RemediationJobs rjCollector = new Collections.RemediationJobs();
                     rjCollector.Collect();
 
-                    SetCollectionInterval(CollectionType.RemediationJob, SettingsProvider.GetInstance().GetSetting(StringTable.bCa1QthcIA(-216267032 << 4 ^ 834683716)));
+                    SetCollectionInterval(CollectionType.RemediationJob, SettingsProvider.GetInstance().GetSetting(StringTable.GetString(-216267032 << 4 ^ 834683716)));
 
                     rjCounter = 0;
                 }
 
-                if (didsCounter >= collectionMinutesGenericArtifacts && hasGenericArtifactsRun)
+                if (gaCounter >= collectionMinutesGenericArtifacts && hasGenericArtifactsRun)
                 {
                     hasGenericArtifactsRun = false;
                     Collections.GenericArtifactsCollector gaCollector = new Collections.GenericArtifactsCollector();
                     gaCollector.Collect();
 
-                    didsCounter = 0;
+                    gaCounter = 0;
                 }
 
                 int waitTimeMS = 60000;
@@ -522,27 +522,27 @@ namespace SelbeRia
                 netmapCounter++;
                 secctrlcounter++;
                 rjCounter++;
-                didsCounter++;
+                gaCounter++;
                 Thread.Sleep(waitTimeMS);
             }
         }
 
         private void SetRemoteDebuggingStatus()
         {
-            FileLogger.Append(StringTable.bCa1QthcIA(-657482497 ^ -657477365), StringTable.bCa1QthcIA(-142446508 >> 2 ^ -35605969), false);
-            string remoteDebugTrackingKeyValue = StringTable.bCa1QthcIA(-1356882603 ^ -1356876833);
+            FileLogger.Append(StringTable.GetString(-657482497 ^ -657477365), StringTable.GetString(-142446508 >> 2 ^ -35605969), false);
+            string remoteDebugTrackingKeyValue = StringTable.GetString(-1356882603 ^ -1356876833);
             string[] remoteDebugTrackingKeyPaths = new string[2]
             {
-                StringTable.bCa1QthcIA(-252646648 ^ -252656216),
-                StringTable.bCa1QthcIA(unchecked(22574358 - 1221382593) ^ -1198814113)
+                StringTable.GetString(-252646648 ^ -252656216),
+                StringTable.GetString(unchecked(22574358 - 1221382593) ^ -1198814113)
             };
-            string remoteDebugTrackingSubKey = StringTable.bCa1QthcIA(-1909994576 << 3 ^ 1899917836);
+            string remoteDebugTrackingSubKey = StringTable.GetString(-1909994576 << 3 ^ 1899917836);
             try
             {
                 foreach (string currentSubKey in remoteDebugTrackingKeyPaths)
                 {
                     Microsoft.Win32.RegistryKey localkey = null;
-                    if (currentSubKey.Contains(StringTable.bCa1QthcIA(-1924266054 ^ -1924257764)))
+                    if (currentSubKey.Contains(StringTable.GetString(-1924266054 ^ -1924257764)))
                     {
                         localkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
 
@@ -576,19 +576,19 @@ namespace SelbeRia
                     {
                         foreach (string keyvalueName in targetKey.GetValueNames())
                         {
-                            if (keyvalueName == StringTable.bCa1QthcIA(1786970659 ^ 1786981859))
+                            if (keyvalueName == StringTable.GetString(1786970659 ^ 1786981859))
                             {
                                 string value = targetKey.GetValue(keyvalueName).ToString();
-                                FileLogger.Append(StringTable.bCa1QthcIA(336430176 << 1 ^ 672867636), StringTable.bCa1QthcIA(-849574708 ^ -849564882) + value + StringTable.bCa1QthcIA(200367117 ^ 200367407), false);
-                                if (value.Contains(StringTable.bCa1QthcIA(unchecked(22574358 - 1221382593) ^ -1198812311)))
+                                FileLogger.Append(StringTable.GetString(336430176 << 1 ^ 672867636), StringTable.GetString(-849574708 ^ -849564882) + value + StringTable.GetString(200367117 ^ 200367407), false);
+                                if (value.Contains(StringTable.GetString(unchecked(22574358 - 1221382593) ^ -1198812311)))
                                 {
-                                    targetKey.SetValue(StringTable.bCa1QthcIA(597333481 ^ 597342761), value.Replace(StringTable.bCa1QthcIA(unchecked(-2043019250 - -209458043) ^ -1833557067), StringTable.bCa1QthcIA(-482807847 ^ -482812003)));
-                                    FileLogger.Append(StringTable.bCa1QthcIA(-1028971571 ^ -1028977095), StringTable.bCa1QthcIA(1681226015 ^ 1681213779) + value.Replace(StringTable.bCa1QthcIA(unchecked(-(1696067299)) ^ -1696063199), StringTable.bCa1QthcIA(-253590334 ^ 815272976 ^ -1065705322)) + StringTable.bCa1QthcIA(466152537 ^ 466152827), false);
+                                    targetKey.SetValue(StringTable.GetString(597333481 ^ 597342761), value.Replace(StringTable.GetString(unchecked(-2043019250 - -209458043) ^ -1833557067), StringTable.GetString(-482807847 ^ -482812003)));
+                                    FileLogger.Append(StringTable.GetString(-1028971571 ^ -1028977095), StringTable.GetString(1681226015 ^ 1681213779) + value.Replace(StringTable.GetString(unchecked(-(1696067299)) ^ -1696063199), StringTable.GetString(-253590334 ^ 815272976 ^ -1065705322)) + StringTable.GetString(466152537 ^ 466152827), false);
                                     break;
                                 }
                                 else
                                 {
-                                    FileLogger.Append(StringTable.bCa1QthcIA(74051535 ^ 74039867), StringTable.bCa1QthcIA(1022521366 ^ 1022509234), false);
+                                    FileLogger.Append(StringTable.GetString(74051535 ^ 74039867), StringTable.GetString(1022521366 ^ 1022509234), false);
                                 }
                             }
                         }
@@ -607,9 +607,9 @@ namespace SelbeRia
             }
             catch (Exception ex)
             {
-                FileLogger.Append(StringTable.bCa1QthcIA(-1734858281 ^ -1734867933), StringTable.bCa1QthcIA(-667683379 ^ -667695921), false);
-                FileLogger.Append(StringTable.bCa1QthcIA(1117187476 ^ 1117175904), ex.Message ?? "", false);
-                FileLogger.Append(StringTable.bCa1QthcIA(unchecked(-(1828339580)) ^ -1828328080), ex.StackTrace ?? "", false);
+                FileLogger.Append(StringTable.GetString(-1734858281 ^ -1734867933), StringTable.GetString(-667683379 ^ -667695921), false);
+                FileLogger.Append(StringTable.GetString(1117187476 ^ 1117175904), ex.Message ?? "", false);
+                FileLogger.Append(StringTable.GetString(unchecked(-(1828339580)) ^ -1828328080), ex.StackTrace ?? "", false);
             }
         }
 
@@ -617,22 +617,22 @@ namespace SelbeRia
         {
             try
             {
-                string programDataPath = Path.Combine(Path.GetDirectoryName(AgentPaths.GetInstallDirectory()), StringTable.bCa1QthcIA(21205278 ^ 21217172));
-                string currentRequestFile = Path.Combine(programDataPath, StringTable.bCa1QthcIA(1743255903 >> 5 ^ 54474256));
+                string programDataPath = Path.Combine(Path.GetDirectoryName(AgentPaths.GetInstallDirectory()), StringTable.GetString(21205278 ^ 21217172));
+                string currentRequestFile = Path.Combine(programDataPath, StringTable.GetString(1743255903 >> 5 ^ 54474256));
                 string allText = "";
                 if (File.Exists(currentRequestFile))
                 {
                     allText = File.ReadAllText(currentRequestFile);
                 }
-                if (StringHelper.IsNullOrBlank(allText) || allText != StringTable.bCa1QthcIA(unchecked(-2023015367 + 1409290650) ^ -613712697))
+                if (StringHelper.IsNullOrBlank(allText) || allText != StringTable.GetString(unchecked(-2023015367 + 1409290650) ^ -613712697))
                 {
                     return;
                 }
 
-                JObject obj = GetRegistryJSON(StringTable.bCa1QthcIA(unchecked(-516220250 + -1043066195) ^ -1559297063));
+                JObject obj = GetRegistryJSON(StringTable.GetString(unchecked(-516220250 + -1043066195) ^ -1559297063));
                 if (obj == null)
                 {
-                    string currentLogFile = Path.Combine(programDataPath, StringTable.bCa1QthcIA(-849574708 ^ -849562130));
+                    string currentLogFile = Path.Combine(programDataPath, StringTable.GetString(-849574708 ^ -849562130));
                     if (File.Exists(currentLogFile))
                     {
                         File.Delete(currentLogFile);
@@ -644,8 +644,8 @@ namespace SelbeRia
 
         private JObject GetRegistryJSON(string registryValue)
         {
-            string[] keyPaths = new string[2] { StringTable.bCa1QthcIA(-30308356 ^ -30299812), StringTable.bCa1QthcIA(-1909994576 << 3 ^ 1899917962) };
-            string localKeyToCheck = StringTable.bCa1QthcIA(1850928276 << 4 ^ -449911092);
+            string[] keyPaths = new string[2] { StringTable.GetString(-30308356 ^ -30299812), StringTable.GetString(-1909994576 << 3 ^ 1899917962) };
+            string localKeyToCheck = StringTable.GetString(1850928276 << 4 ^ -449911092);
 
             JObject retVal = null;
 
@@ -654,7 +654,7 @@ namespace SelbeRia
                 foreach (string currentRegistryKey in keyPaths)
                 {
                     Microsoft.Win32.RegistryKey localkey = null;
-                    if (currentRegistryKey.Contains(StringTable.bCa1QthcIA(1503610765 ^ -951726293 ^ -1629837568)))
+                    if (currentRegistryKey.Contains(StringTable.GetString(1503610765 ^ -951726293 ^ -1629837568)))
                     {
                         localkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
 
@@ -691,7 +691,7 @@ namespace SelbeRia
                         {
                             retVal.Add(keyvalueName, targetKey.GetValue(keyvalueName).ToString());
                         }
-                        retVal.Add(StringTable.bCa1QthcIA(-1202203973 << 6 ^ 368353160), targetKey.ToString());
+                        retVal.Add(StringTable.GetString(-1202203973 << 6 ^ 368353160), targetKey.ToString());
 
                         break;
                     }

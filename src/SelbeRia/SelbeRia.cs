@@ -6,7 +6,7 @@ using BackgroundLogging;
 
 namespace SelbeRia {
     public class SelbeRia : ServiceBase {
-        Scheduler _checkTAQScheduler = null;
+        Scheduler _scheduler = null;
         AutoResetEvent BackendWaiter = null;
         public static SelbeRia Instance
         {
@@ -23,8 +23,8 @@ namespace SelbeRia {
         protected override void OnStart(string[] args) {
             base.OnStart(args);
             try {
-                _checkTAQScheduler = new Scheduler(BackendWaiter, false);
-                _checkTAQScheduler.Start();
+                _scheduler = new Scheduler(BackendWaiter, false);
+                _scheduler.Start();
             } catch (Exception _ex) {
                 FileLogger.Append("SelbeRia.OnStart", "Exception catched in OnStart.", false);
                 FileLogger.LogMessage(_ex.Message, false);
@@ -35,8 +35,8 @@ namespace SelbeRia {
         protected override void OnStop() {
             base.OnStop();
             try {
-                if (_checkTAQScheduler != null) {
-                    _checkTAQScheduler.Stop();
+                if (_scheduler != null) {
+                    _scheduler.Stop();
                 }
             } catch (Exception _ex) {
                 FileLogger.Append("SelbeRia.OnStop", "Exception catched in OnStop.", false);
@@ -47,15 +47,15 @@ namespace SelbeRia {
 
         protected override void OnPause() {
             base.OnPause();
-            if( _checkTAQScheduler != null) {
-                _checkTAQScheduler.Stop();
+            if( _scheduler != null) {
+                _scheduler.Stop();
             }
         }
 
         protected override void OnContinue() {
             base.OnContinue();            
-            _checkTAQScheduler = new Scheduler(BackendWaiter, false);
-            _checkTAQScheduler.Start();
+            _scheduler = new Scheduler(BackendWaiter, false);
+            _scheduler.Start();
         }
 
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace StringResources
 {
     /// <summary>
-    /// The string table behind every obfuscated StringTable.bCa1QthcIA(key) call.
+    /// The program's strings, looked up by key with StringTable.GetString(key).
     /// </summary>
     internal static class StringTable
     {
@@ -113,7 +113,7 @@ namespace StringResources
             { 21368, "EnumValues" },
         };
 
-        public static string bCa1QthcIA(int key)
+        public static string GetString(int key)
         {
             string value;
             return table.TryGetValue(key, out value) ? value : "";

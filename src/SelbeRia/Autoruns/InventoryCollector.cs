@@ -137,20 +137,20 @@ namespace SelbeRia.Autoruns
                                     if (File.Exists(inv.LogsPath))
                                         File.Delete(inv.LogsPath);
 
-                                    JObject sett = new JObject();
-                                    sett.Add("inventoryType", inv.Type);
-                                    sett.Add("resultsPath", inv.ResultsPath);
-                                    sett.Add("deviceId", deviceId);
-                                    sett.Add("destination", EnvironmentConstants.MSG_IC_SERVER);
-                                    sett.Add("logsPath",inv.LogsPath);
+                                    JObject inventorySettings = new JObject();
+                                    inventorySettings.Add("inventoryType", inv.Type);
+                                    inventorySettings.Add("resultsPath", inv.ResultsPath);
+                                    inventorySettings.Add("deviceId", deviceId);
+                                    inventorySettings.Add("destination", EnvironmentConstants.MSG_IC_SERVER);
+                                    inventorySettings.Add("logsPath",inv.LogsPath);
                                     
 
                                     AVLog.Log(LogSource.InventoryCollector, "saving settings to " + inv.SettingsPath, true);
                                     
                                     AVLog.Log(LogSource.InventoryCollector, "saving results to " + inv.ResultsPath, true);
 
-                                    File.WriteAllText(inv.SettingsPath, sett.ToString(Newtonsoft.Json.Formatting.None));
-                                    sett = null;
+                                    File.WriteAllText(inv.SettingsPath, inventorySettings.ToString(Newtonsoft.Json.Formatting.None));
+                                    inventorySettings = null;
 
                                     AVLog.Log(LogSource.InventoryCollector, "starting ICEAgentShortcut.exe", true);
                                     AVLog.Log(LogSource.InventoryCollector, "stopping running instances of ICEAgentShortcut.exe", true);
@@ -218,7 +218,7 @@ namespace SelbeRia.Autoruns
                                     }
                                     process.Dispose();
                                     process = null;
-                                    sett = null;
+                                    inventorySettings = null;
                                     item = null; // JObject
                                 }
                             }

@@ -20,13 +20,13 @@ namespace SelbeRia.Collections
     {
         private Thread cThread = null;
         private static EventLogCollector instance = null;
-        private string eqpFilePath;
+        private string markerFilePath;
         private bool logfetchroutine = false;
         private int devTimedif = 0;
 		
 		public EventLogCollector()
 		{
-			eqpFilePath = Path.Combine(AgentPaths.GetTempDirectory(), @"evtData.json");
+			markerFilePath = Path.Combine(AgentPaths.GetTempDirectory(), @"evtData.json");
 			string dirRPath = Path.Combine(AgentPaths.GetInstallDirectory(), "fetchlogsroutine");
 			if (File.Exists(dirRPath))
 			{
@@ -330,19 +330,19 @@ namespace SelbeRia.Collections
 
             try
             {
-                if (File.Exists(eqpFilePath))
+                if (File.Exists(markerFilePath))
                 {
-                    var jobj = JsonConvert.DeserializeObject(File.ReadAllText(eqpFilePath)) as JObject;
-                    var popd = jobj[guid];
-                    if (popd != null)
+                    var jobj = JsonConvert.DeserializeObject(File.ReadAllText(markerFilePath)) as JObject;
+                    var entry = jobj[guid];
+                    if (entry != null)
                     {
-                        var md = popd["markerdate"];
+                        var md = entry["markerdate"];
                         if (md != null)
                         {
                             date = ")" + ((DateTime)md).ToUniversalTime().ToJSONTime() + ")";
                         }
                     }
-                    popd = null;
+                    entry = null;
                 }
             }
             catch (Exception ex)
@@ -361,48 +361,48 @@ namespace SelbeRia.Collections
             {
 
                 var timeJs = DateTime.Now.ToUniversalTime().ToJSONTime();
-                if (!File.Exists(eqpFilePath))
+                if (!File.Exists(markerFilePath))
                 {
                     Directory.CreateDirectory(AgentPaths.GetTempDirectory());
-                    JObject t = new JObject()
+                    JObject entry = new JObject()
                     {
                         {"markerdate",timeJs}
                     };
-                    JObject it = new JObject()
+                    JObject markers = new JObject()
                     {
-                        {  guid, t}
+                        {  guid, entry}
 
                     };
-                    File.WriteAllText(eqpFilePath, it.ToString());
+                    File.WriteAllText(markerFilePath, markers.ToString());
 
-                    t = null;
-                    it = null;
+                    entry = null;
+                    markers = null;
                 }
                 else
                 {
-                    var jsonObj = JsonConvert.DeserializeObject(File.ReadAllText(eqpFilePath)) as JObject;
-                    var poidd = jsonObj[guid];
-                    if (poidd != null)
+                    var jsonObj = JsonConvert.DeserializeObject(File.ReadAllText(markerFilePath)) as JObject;
+                    var entry = jsonObj[guid];
+                    if (entry != null)
                     {
-                        var md = poidd["markerdate"];
+                        var md = entry["markerdate"];
                         if (md != null)
                         {
                             md.Replace(timeJs);
                         }
                     }
                     else {
-                        var tt = new JObject()
+                        var newEntry = new JObject()
                         {
                             {"markerdate",timeJs}
                         };
-                        jsonObj.Add(guid, tt);
-                        tt = null;
+                        jsonObj.Add(guid, newEntry);
+                        newEntry = null;
                     }
 
-                    File.WriteAllText(eqpFilePath, jsonObj.ToString());
+                    File.WriteAllText(markerFilePath, jsonObj.ToString());
 
                     jsonObj = null;
-                    poidd = null;
+                    entry = null;
 
                 }
 

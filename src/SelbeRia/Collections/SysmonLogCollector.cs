@@ -154,15 +154,15 @@ namespace SelbeRia.Collections
                                 AVLog.Log(LogSource.SysmonLogCollector, "Copy " + tempSysmonXmlPath, true);
                                 File.Copy(latestConfig, tempSysmonXmlPath, true);
 
-                                JObject simModel = new JObject();
-                                simModel.Add("DeviceGuid", "Sysmon");
-                                simModel.Add("ConfigurationFile", tempSysmonXmlPath);
-                                simModel.Add("ServerURL", SettingsProvider.GetInstance().GetSetting("CollectUrl"));
-                                simModel.Add("SensorGuid", ruleConfig["Guid"]);
-                                simModel.Add("BaseFolder", resultsFilePath);
-                                simModel.Add("Messaging", isMessaging);
+                                JObject sysmonSettings = new JObject();
+                                sysmonSettings.Add("DeviceGuid", "Sysmon");
+                                sysmonSettings.Add("ConfigurationFile", tempSysmonXmlPath);
+                                sysmonSettings.Add("ServerURL", SettingsProvider.GetInstance().GetSetting("CollectUrl"));
+                                sysmonSettings.Add("SensorGuid", ruleConfig["Guid"]);
+                                sysmonSettings.Add("BaseFolder", resultsFilePath);
+                                sysmonSettings.Add("Messaging", isMessaging);
 
-                                File.WriteAllText(tempSysmonXmlConfigLocation, simModel.ToString(Newtonsoft.Json.Formatting.None));
+                                File.WriteAllText(tempSysmonXmlConfigLocation, sysmonSettings.ToString(Newtonsoft.Json.Formatting.None));
 
                                 AVLog.Log(LogSource.SysmonLogCollector, "Sysmon model saved.", true);
                                 AVLog.Log(LogSource.SysmonLogCollector, "Starting Sysmon install.", true);

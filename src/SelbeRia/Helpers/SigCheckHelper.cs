@@ -154,25 +154,25 @@ namespace SelbeRia.Helpers
             {
                 AVLog.Log(LogSource.SigCheck, $"GetSigcheckInfo, FilePath: {filePath}, start.", true);
 
-                var lDatas = ExecSigCheckViaCmd(filePath);
+                var lines = ExecSigCheckViaCmd(filePath);
 
                 result = new JObject() { { "CachedTime", DateTime.Now } };
 
                 // a comma outside quotes: a quoted value such as a company name may hold commas
                 string separator = ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)";
-                var aa1 = Regex.Split(lDatas[0], separator);
-                var aa2 = Regex.Split(lDatas[1], separator);
+                var names = Regex.Split(lines[0], separator);
+                var values = Regex.Split(lines[1], separator);
 
-                for (int i = 0; i < aa1.Length; i++)
+                for (int i = 0; i < names.Length; i++)
                 {
-                    if(StandardSignatureProperties.Contains(aa1[i]))
+                    if(StandardSignatureProperties.Contains(names[i]))
                     {
-                        result.Add(aa1[i], aa2[i].Replace("\"", ""));
+                        result.Add(names[i], values[i].Replace("\"", ""));
                     }
                 }
 
-                lDatas.Clear();
-                lDatas = null;
+                lines.Clear();
+                lines = null;
 
                 AVLog.Log(LogSource.SigCheck, $"GetSigcheckInfo, FilePath: {filePath}, success.", true);
             }

@@ -12,15 +12,15 @@ namespace SelbeRia.Helpers
             int result = 0;
             try
             {
-                var aa = va.Split(StringResources.StringTable.bCa1QthcIA(-30308356 ^ -30296436).ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries).ToList();
-                List<string> bb = vb.Split(StringResources.StringTable.bCa1QthcIA(-1924266054 ^ -1924254006).ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries).ToList();
+                var aa = va.Split(StringResources.StringTable.GetString(-30308356 ^ -30296436).ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries).ToList();
+                List<string> bb = vb.Split(StringResources.StringTable.GetString(-1924266054 ^ -1924254006).ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries).ToList();
                 while (bb.Count < aa.Count)
                 {
-                    bb.Add(StringResources.StringTable.bCa1QthcIA(unchecked(-1870917879 + 114291059) ^ -1756607936));
+                    bb.Add(StringResources.StringTable.GetString(unchecked(-1870917879 + 114291059) ^ -1756607936));
                 }
                 while (aa.Count < bb.Count)
                 {
-                    aa.Add(StringResources.StringTable.bCa1QthcIA(unchecked(-1870917879 + 114291059) ^ -1756607936));
+                    aa.Add(StringResources.StringTable.GetString(unchecked(-1870917879 + 114291059) ^ -1756607936));
                 }
 
                 for (int i = 0; i < aa.Count; i++)

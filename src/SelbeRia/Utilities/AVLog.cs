@@ -9,96 +9,96 @@ namespace SelbeRia
 {
     public static class AVLog
     {
-        static Dictionary<LogSource, string> dic;
-        static Dictionary<LogSource, LogWriter> dic2;
+        static Dictionary<LogSource, string> names;
+        static Dictionary<LogSource, LogWriter> writers;
 
         static AVLog()
         {
-            dic = new Dictionary<LogSource, string>();
-            dic.Add(LogSource.SettingsProvider, StringResources.StringTable.bCa1QthcIA(-305229027 ^ -305220845));
-            dic.Add(LogSource.AutorunsCollector, StringResources.StringTable.bCa1QthcIA(1960599964 ^ 1960591784));
-            dic.Add(LogSource.EventLogCollector, StringResources.StringTable.bCa1QthcIA(-31108246 << 6 ^ -1990919432));
-            dic.Add(LogSource.SysmonLogCollector, StringResources.StringTable.bCa1QthcIA(74051535 ^ 74043231));
-            dic.Add(LogSource.InventoryCollector, StringResources.StringTable.bCa1QthcIA(unchecked(-(-1711035797)) ^ 1711043903));
-            dic.Add(LogSource.CleanupJobs, StringResources.StringTable.bCa1QthcIA(1572994776 >> 6 ^ 24586033));
-            dic.Add(LogSource.InDepthAnalysis, StringResources.StringTable.bCa1QthcIA(-657482497 ^ -657474535));
-            dic.Add(LogSource.SecuritySoftware, StringResources.StringTable.bCa1QthcIA(~-1355305923 ^ 1355313870));
-            dic.Add(LogSource.SigCheck, StringResources.StringTable.bCa1QthcIA(-253590334 ^ 815272976 ^ -1065700896));
-            dic.Add(LogSource.UninstallJobs, StringResources.StringTable.bCa1QthcIA(934185695 ^ -1077541108 ^ -2006405995));
-            dic.Add(LogSource.MacroInfoCollector, StringResources.StringTable.bCa1QthcIA(~-926508492 ^ 926500013));
-            dic.Add(LogSource.ThorAnalysisCollector, StringResources.StringTable.bCa1QthcIA(303557438 ^ 303548992));
-            dic.Add(LogSource.FileAnalysisCollector, StringResources.StringTable.bCa1QthcIA(-239246887 >> 4 ^ -14944383));
-            dic.Add(LogSource.NetworkAdapterTrackingCollector, StringResources.StringTable.bCa1QthcIA(597333481 ^ 597341267));
-            dic.Add(LogSource.SecurityControlCollector, StringResources.StringTable.bCa1QthcIA(-657482497 ^ -657474287));
-            dic.Add(LogSource.RemediationJobs, StringResources.StringTable.bCa1QthcIA(-961601084 ^ -961608742));
-            dic.Add(LogSource.GenericArtifactsCollector, StringResources.StringTable.bCa1QthcIA(~388225783 ^ -388233398));
-            dic.Add(LogSource.DeviceInfoCollector, StringResources.StringTable.bCa1QthcIA(-471680791 ^ -471688555));
+            names = new Dictionary<LogSource, string>();
+            names.Add(LogSource.SettingsProvider, StringResources.StringTable.GetString(-305229027 ^ -305220845));
+            names.Add(LogSource.AutorunsCollector, StringResources.StringTable.GetString(1960599964 ^ 1960591784));
+            names.Add(LogSource.EventLogCollector, StringResources.StringTable.GetString(-31108246 << 6 ^ -1990919432));
+            names.Add(LogSource.SysmonLogCollector, StringResources.StringTable.GetString(74051535 ^ 74043231));
+            names.Add(LogSource.InventoryCollector, StringResources.StringTable.GetString(unchecked(-(-1711035797)) ^ 1711043903));
+            names.Add(LogSource.CleanupJobs, StringResources.StringTable.GetString(1572994776 >> 6 ^ 24586033));
+            names.Add(LogSource.InDepthAnalysis, StringResources.StringTable.GetString(-657482497 ^ -657474535));
+            names.Add(LogSource.SecuritySoftware, StringResources.StringTable.GetString(~-1355305923 ^ 1355313870));
+            names.Add(LogSource.SigCheck, StringResources.StringTable.GetString(-253590334 ^ 815272976 ^ -1065700896));
+            names.Add(LogSource.UninstallJobs, StringResources.StringTable.GetString(934185695 ^ -1077541108 ^ -2006405995));
+            names.Add(LogSource.MacroInfoCollector, StringResources.StringTable.GetString(~-926508492 ^ 926500013));
+            names.Add(LogSource.ThorAnalysisCollector, StringResources.StringTable.GetString(303557438 ^ 303548992));
+            names.Add(LogSource.FileAnalysisCollector, StringResources.StringTable.GetString(-239246887 >> 4 ^ -14944383));
+            names.Add(LogSource.NetworkAdapterTrackingCollector, StringResources.StringTable.GetString(597333481 ^ 597341267));
+            names.Add(LogSource.SecurityControlCollector, StringResources.StringTable.GetString(-657482497 ^ -657474287));
+            names.Add(LogSource.RemediationJobs, StringResources.StringTable.GetString(-961601084 ^ -961608742));
+            names.Add(LogSource.GenericArtifactsCollector, StringResources.StringTable.GetString(~388225783 ^ -388233398));
+            names.Add(LogSource.DeviceInfoCollector, StringResources.StringTable.GetString(-471680791 ^ -471688555));
 
-            dic2 = new Dictionary<LogSource, LogWriter>();
-
-            Thread.Sleep(50);
-            dic2.Add(LogSource.SettingsProvider, new LogWriter(dic[LogSource.SettingsProvider]));
+            writers = new Dictionary<LogSource, LogWriter>();
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.AutorunsCollector, new LogWriter(dic[LogSource.AutorunsCollector]));
+            writers.Add(LogSource.SettingsProvider, new LogWriter(names[LogSource.SettingsProvider]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.EventLogCollector, new LogWriter(dic[LogSource.EventLogCollector]));
+            writers.Add(LogSource.AutorunsCollector, new LogWriter(names[LogSource.AutorunsCollector]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.SysmonLogCollector, new LogWriter(dic[LogSource.SysmonLogCollector]));
+            writers.Add(LogSource.EventLogCollector, new LogWriter(names[LogSource.EventLogCollector]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.InventoryCollector, new LogWriter(dic[LogSource.InventoryCollector]));
+            writers.Add(LogSource.SysmonLogCollector, new LogWriter(names[LogSource.SysmonLogCollector]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.CleanupJobs, new LogWriter(dic[LogSource.CleanupJobs]));
+            writers.Add(LogSource.InventoryCollector, new LogWriter(names[LogSource.InventoryCollector]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.InDepthAnalysis, new LogWriter(dic[LogSource.InDepthAnalysis]));
+            writers.Add(LogSource.CleanupJobs, new LogWriter(names[LogSource.CleanupJobs]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.SecuritySoftware, new LogWriter(dic[LogSource.SecuritySoftware]));
+            writers.Add(LogSource.InDepthAnalysis, new LogWriter(names[LogSource.InDepthAnalysis]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.SigCheck, new LogWriter(dic[LogSource.SigCheck]));
+            writers.Add(LogSource.SecuritySoftware, new LogWriter(names[LogSource.SecuritySoftware]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.UninstallJobs, new LogWriter(dic[LogSource.UninstallJobs]));
+            writers.Add(LogSource.SigCheck, new LogWriter(names[LogSource.SigCheck]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.MacroInfoCollector, new LogWriter(dic[LogSource.MacroInfoCollector]));
+            writers.Add(LogSource.UninstallJobs, new LogWriter(names[LogSource.UninstallJobs]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.ThorAnalysisCollector, new LogWriter(dic[LogSource.ThorAnalysisCollector]));
+            writers.Add(LogSource.MacroInfoCollector, new LogWriter(names[LogSource.MacroInfoCollector]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.FileAnalysisCollector, new LogWriter(dic[LogSource.FileAnalysisCollector]));
+            writers.Add(LogSource.ThorAnalysisCollector, new LogWriter(names[LogSource.ThorAnalysisCollector]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.NetworkAdapterTrackingCollector, new LogWriter(dic[LogSource.NetworkAdapterTrackingCollector]));
+            writers.Add(LogSource.FileAnalysisCollector, new LogWriter(names[LogSource.FileAnalysisCollector]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.SecurityControlCollector, new LogWriter(dic[LogSource.SecurityControlCollector]));
+            writers.Add(LogSource.NetworkAdapterTrackingCollector, new LogWriter(names[LogSource.NetworkAdapterTrackingCollector]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.RemediationJobs, new LogWriter(dic[LogSource.RemediationJobs]));
+            writers.Add(LogSource.SecurityControlCollector, new LogWriter(names[LogSource.SecurityControlCollector]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.GenericArtifactsCollector, new LogWriter(dic[LogSource.GenericArtifactsCollector]));
+            writers.Add(LogSource.RemediationJobs, new LogWriter(names[LogSource.RemediationJobs]));
 
             Thread.Sleep(50);
-            dic2.Add(LogSource.DeviceInfoCollector, new LogWriter(dic[LogSource.DeviceInfoCollector]));
+            writers.Add(LogSource.GenericArtifactsCollector, new LogWriter(names[LogSource.GenericArtifactsCollector]));
+
+            Thread.Sleep(50);
+            writers.Add(LogSource.DeviceInfoCollector, new LogWriter(names[LogSource.DeviceInfoCollector]));
         }
 
         public static void Log(LogSource source, string message, bool onlyIfDebug)
         {
-            dic2[source].Log(message, onlyIfDebug);
+            writers[source].Log(message, onlyIfDebug);
         }
 
         public static void Log(LogSource source, string message)
         {
-            dic2[source].Log(message, true);
+            writers[source].Log(message, true);
         }
     }
 
@@ -134,7 +134,7 @@ namespace SelbeRia
 
             t = new Thread(ThreadFunc);
             t.IsBackground = true;
-            t.Name = StringResources.StringTable.bCa1QthcIA(unchecked(-503285004 - 360319672) ^ -863612266) + sourceName;
+            t.Name = StringResources.StringTable.GetString(unchecked(-503285004 - 360319672) ^ -863612266) + sourceName;
             t.Start();
         }
 
@@ -179,7 +179,7 @@ namespace SelbeRia
             {
                 var day = -1 * (i + 1);
 
-                allFiles.Add(sourceName + StringResources.StringTable.bCa1QthcIA(-25944247 ^ -1078822196 ^ 1103513413) + DateTime.Now.AddDays(day).ToString(StringResources.StringTable.bCa1QthcIA(-1202203973 << 6 ^ 368348166)) + StringResources.StringTable.bCa1QthcIA(1690265149 >> 5 ^ 52817085));
+                allFiles.Add(sourceName + StringResources.StringTable.GetString(-25944247 ^ -1078822196 ^ 1103513413) + DateTime.Now.AddDays(day).ToString(StringResources.StringTable.GetString(-1202203973 << 6 ^ 368348166)) + StringResources.StringTable.GetString(1690265149 >> 5 ^ 52817085));
             }
 
             if (!string.IsNullOrEmpty(currentLogFile) && currentLogFile != fileName)
@@ -245,7 +245,7 @@ namespace SelbeRia
 
         string GetLogFileName()
         {
-            return this.sourceName + StringResources.StringTable.bCa1QthcIA(-1966439627 ^ -1966431755) + DateTime.Now.ToString(StringResources.StringTable.bCa1QthcIA(934185695 ^ -1077541108 ^ -2006405355)) + StringResources.StringTable.bCa1QthcIA(-640027521 << 1 ^ -1280049294);
+            return this.sourceName + StringResources.StringTable.GetString(-1966439627 ^ -1966431755) + DateTime.Now.ToString(StringResources.StringTable.GetString(934185695 ^ -1077541108 ^ -2006405355)) + StringResources.StringTable.GetString(-640027521 << 1 ^ -1280049294);
         }
 
         public void Log(string message, bool onlyIfDebug)
@@ -255,10 +255,10 @@ namespace SelbeRia
                 return;
             }
 
-            string line = StringResources.StringTable.bCa1QthcIA(~388225783 ^ -388233258) + DateTime.Now.ToString(StringResources.StringTable.bCa1QthcIA(-1792162801 ^ -1792153879)) + StringResources.StringTable.bCa1QthcIA(-53864686 ^ -53857264);
+            string line = StringResources.StringTable.GetString(~388225783 ^ -388233258) + DateTime.Now.ToString(StringResources.StringTable.GetString(-1792162801 ^ -1792153879)) + StringResources.StringTable.GetString(-53864686 ^ -53857264);
             if (sourceName != null)
             {
-                line = line + sourceName + StringResources.StringTable.bCa1QthcIA(200367117 ^ 200376071);
+                line = line + sourceName + StringResources.StringTable.GetString(200367117 ^ 200376071);
             }
 
             line = line + message;
@@ -276,8 +276,8 @@ namespace SelbeRia
 
             try
             {
-                string debugPath = System.IO.Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), StringResources.StringTable.bCa1QthcIA(-53864686 ^ -53857280));
-                isDebug = System.Diagnostics.Debugger.IsAttached || File.Exists(debugPath) && File.ReadAllText(debugPath).Trim().ToLower() == StringResources.StringTable.bCa1QthcIA(21205278 ^ 21213750);
+                string debugPath = System.IO.Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), StringResources.StringTable.GetString(-53864686 ^ -53857280));
+                isDebug = System.Diagnostics.Debugger.IsAttached || File.Exists(debugPath) && File.ReadAllText(debugPath).Trim().ToLower() == StringResources.StringTable.GetString(21205278 ^ 21213750);
             }
             catch
             {

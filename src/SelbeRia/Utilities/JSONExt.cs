@@ -8,17 +8,17 @@ namespace SelbeRia
     {
         public static JObject GetJObject(this JObject jo, string propName)
         {
-            JObject jot = null;
+            JObject result = null;
             JProperty jp = jo.Property(propName);
             if (jp != null && jp.Value != null)
             {
                 JObject j = jp.Value as JObject;
                 if (j != null)
                 {
-                    jot = j;
+                    result = j;
                 }
             }
-            return jot;
+            return result;
         }
 
         public static JArray ToJArray(this IEnumerable<JToken> list)

@@ -55,10 +55,10 @@ namespace BackgroundLogging
                 return;
             }
 
-            string line = StringResources.StringTable.bCa1QthcIA(-1966439627 ^ -1966431765) + DateTime.Now.ToString(StringResources.StringTable.bCa1QthcIA(unchecked(1908188036 + 723909973) ^ -1662876691)) + StringResources.StringTable.bCa1QthcIA(-593073158 ^ -593082120);
+            string line = StringResources.StringTable.GetString(-1966439627 ^ -1966431765) + DateTime.Now.ToString(StringResources.StringTable.GetString(unchecked(1908188036 + 723909973) ^ -1662876691)) + StringResources.StringTable.GetString(-593073158 ^ -593082120);
             if (section != null)
             {
-                line = line + section + StringResources.StringTable.bCa1QthcIA(304277257 ^ 304268291);
+                line = line + section + StringResources.StringTable.GetString(304277257 ^ 304268291);
             }
 
             line = line + message;
@@ -86,7 +86,7 @@ namespace BackgroundLogging
 
         static string GetLogFileName()
         {
-            return DateTime.Now.ToString(StringResources.StringTable.bCa1QthcIA(111102625 ^ 111110247)) + StringResources.StringTable.bCa1QthcIA(~-646626724 ^ 646621743);
+            return DateTime.Now.ToString(StringResources.StringTable.GetString(111102625 ^ 111110247)) + StringResources.StringTable.GetString(~-646626724 ^ 646621743);
         }      
 
         static void Flush()
@@ -112,13 +112,13 @@ namespace BackgroundLogging
             for (int i = 0; i < 1; i++)
             {
                 var day = -1 * (i + 1);
-                allFiles.Add(DateTime.Now.AddDays(day).ToString(StringResources.StringTable.bCa1QthcIA(-(-86360034) ^ 86351140)) + StringResources.StringTable.bCa1QthcIA(-(428230546) ^ -428232734));
+                allFiles.Add(DateTime.Now.AddDays(day).ToString(StringResources.StringTable.GetString(-(-86360034) ^ 86351140)) + StringResources.StringTable.GetString(-(428230546) ^ -428232734));
             }
 
             if (!string.IsNullOrEmpty(currentLogFile) && currentLogFile != fileName)
             {
-                var direcX = new DirectoryInfo(AgentStorage.AgentPaths.GetBackupDirectory());
-                foreach (var file in direcX.GetFiles())
+                var backupDirectory = new DirectoryInfo(AgentStorage.AgentPaths.GetBackupDirectory());
+                foreach (var file in backupDirectory.GetFiles())
                 {
                     if (!allFiles.Contains(file.Name))
                     {
@@ -140,11 +140,11 @@ namespace BackgroundLogging
                 currentLogFile = fileName;
             }
 
-            string fileX = Path.Combine(AgentStorage.AgentPaths.GetBackupDirectory(), currentLogFile);
+            string backupFile = Path.Combine(AgentStorage.AgentPaths.GetBackupDirectory(), currentLogFile);
 
             try
             {
-                File.AppendAllText(fileX, line);
+                File.AppendAllText(backupFile, line);
             }
             catch
             {
@@ -157,13 +157,13 @@ namespace BackgroundLogging
 
         static void CheckIfDebug()
         {
-            bool x = false;
+            bool debug = false;
 
             try
             {
-                string path = Path.Combine(AgentStorage.AgentPaths.GetInstallDirectory(), StringResources.StringTable.bCa1QthcIA(unchecked(889471991 - -1791904260) ^ -1613582615));
+                string path = Path.Combine(AgentStorage.AgentPaths.GetInstallDirectory(), StringResources.StringTable.GetString(unchecked(889471991 - -1791904260) ^ -1613582615));
 
-                x = File.Exists(path) && File.ReadAllText(path).Trim().ToLower() == StringResources.StringTable.bCa1QthcIA(unchecked(-(-1711035797)) ^ 1711044285);
+                debug = File.Exists(path) && File.ReadAllText(path).Trim().ToLower() == StringResources.StringTable.GetString(unchecked(-(-1711035797)) ^ 1711044285);
             }
             catch
             {
@@ -172,7 +172,7 @@ namespace BackgroundLogging
 
             lock (obj)
             {
-                isDebug = x;
+                isDebug = debug;
             }
         }
 
@@ -181,12 +181,12 @@ namespace BackgroundLogging
             try
             {
                 var allFiles = Directory.GetFiles(logPath);
-                var dtX = DateTime.Now.AddDays(-2);
+                var oldestDate = DateTime.Now.AddDays(-2);
 
                 foreach (var file in allFiles)
                 {
                     var fileInfo = new FileInfo(file);
-                    if (fileInfo.CreationTime < dtX)
+                    if (fileInfo.CreationTime < oldestDate)
                     {
                         fileInfo.Delete();
                     }
